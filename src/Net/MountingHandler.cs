@@ -1,0 +1,512 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace App.Net;
+
+using App.Data;
+using App.Text;
+
+/// <summary>
+/// Records mounts seen in 130004 packets and keeps them in a file. For known mounts it answers
+/// dismount and mount-menu requests early with locally built packets, then handles the real replies
+/// itself.
+/// </summary>
+public class MountingHandler : ClientHandler
+{
+    public const long FlagHigh = 3458764513820540928L;
+    public const long FlagLow = 1152921504606846977L;
+
+    private const string ModName = "Mounting";
+
+    private ServerState serverState;
+    private SwitchController controller;
+
+    private long ownerId;
+    private long activeMountId;
+    private const int MountKind = 5;
+    private bool awaitingResponse;
+
+    public long GetCommandRouter()
+    {
+        return ownerId;
+    }
+
+    private void SetOwnerId(long value)
+    {
+        ownerId = value;
+    }
+
+    // Known mounts by action id
+    private Dictionary<long, MountRecord> mounts = new();
+
+    // Action id -> whether the action window reported it as available
+    private Dictionary<long, bool> mountStates = new();
+
+    public MountingHandler(ServerState state, SwitchController controller)
+    {
+        this.serverState = state;
+        this.controller = controller;
+    }
+
+    public override void SetUser(string _)
+    {
+        // Loaded before any handler is registered, so the first 130004 is already checked against
+        // the saved mounts.
+        mounts = LoadMounts();
+
+        GetHandlerRegistries().a().A(49,    OnIdent,                false); // ident
+        GetHandlerRegistries().a().A(37002, OnEventText,            false);
+        GetHandlerRegistries().a().A(21503, OnActionWindowOpen,     false);
+        GetHandlerRegistries().a().A(21507, OnActionOptionSelected, false);
+
+        GetHandlerRegistries().A().A(130000, OnDismountTrigger, false);
+        GetHandlerRegistries().A().A(42081,  OnDismountTrigger, false);
+        GetHandlerRegistries().A().A(42084,  OnMountMenuOpen,   false);
+        GetHandlerRegistries().A().A(130002, OnMountMenuOpen,   false);
+
+        GetHandlerRegistries().a().A(130004, OnMountFinished, false);
+    }
+
+    /// <summary>
+    /// Any selection for a known mount marks it unavailable. Ids not in mounts are ignored.
+    /// </summary>
+    private void OnActionOptionSelected(Packet packet, IConnection _)
+    {
+        if (!mounts.ContainsKey(packet.a()))
+            return;
+        
+        if (mountStates.ContainsKey(packet.a()))
+        {
+            mountStates[packet.a()] = false;
+        } else
+        {
+            mountStates.Add(packet.a(), false);
+        }
+    }
+
+    /// <summary>
+    /// A known mount is marked available only when packet.F() holds. Otherwise its stored state is
+    /// left as it was.
+    /// </summary>
+    private void OnActionWindowOpen(Packet packet, IConnection _)
+    {
+        if (!mounts.ContainsKey(packet.a()))
+            return;
+
+        if (!packet.F())
+            return;
+        
+        if (mountStates.ContainsKey(packet.a()))
+        {
+            mountStates[packet.a()] = true;
+        } else
+        {
+            mountStates.Add(packet.a(), true);
+        }
+    }
+
+    private void OnEventText(Packet packet, IConnection dispatcher)
+    {
+        if (packet.a() != GetCommandRouter())
+            return;
+
+        packet.H();
+        int text = packet.B(StringTable.Text17());
+
+        // The factor is 0.9 when serverState.H() holds, otherwise 1.1. For example, text 500 and
+        // serverState.m() 200 give 500 - 180 = 320 or 500 - 220 = 280.
+        float[] textScale = { 0.9f, 1.1f };
+
+        float @return = serverState.H() ? textScale[0] : textScale[1];
+
+        // Clamped at zero, so a large serverState.m() never passes a negative value to
+        // controller.A.
+        float ms = Math.Max(0, text - serverState.m() * @return);
+
+        controller.A(ms);
+    }
+
+    private void OnMountFinished(Packet packet, IConnection dispatcher)
+    {
+        // A 130004 for the active mount, arriving while a response is awaited, is marked Active
+        // and is not parsed as a new mount.
+        if (!serverState.G()) return;
+        if (activeMountId != 0 && activeMountId == packet.a() && awaitingResponse)
+        {
+            dispatcher.SetResult(ConnectionMode.Active);
+            return;
+        }
+
+        // Only packets matching the owner id are parsed for new mounts.
+        if (packet.a() != GetCommandRouter()) return;
+
+        if (awaitingResponse)
+        {
+            dispatcher.SetResult(ConnectionMode.Active);
+        }
+
+        // If a read fails, the error is written to the console and the partly filled record is
+        // dropped.
+        try
+        {
+            MountRecord infos = default;
+            infos.Kind = packet.B(StringTable.Text17());
+            // Only kinds 2 and 23 are recorded.
+            if (infos.Kind != 2 && infos.Kind != 23) return;
+            infos.State = packet.B(StringTable.Text17());
+            infos.Id = packet.H();
+            // Known ids return here, so the file is rewritten only when a new mount is added.
+            if (mounts.ContainsKey(infos.Id)) return;
+            infos.Flags = packet.B(StringTable.Text17());
+            if (infos.Kind == 17)
+            {
+                packet.e();
+                packet.e();
+                if (packet.e() == 1)
+                {
+                    infos.Id = packet.H();
+                    mounts[infos.Id] = infos;
+                }
+            } else
+            {
+                mounts[infos.Id] = infos;
+                // Rewrites the whole file from the dictionary each time.
+                SaveMounts();
+            }
+        } catch (Exception e)
+        {
+            Console.WriteLine(StringTable.Text414());
+            Console.Write(e);
+        }
+    }
+
+    /// <summary>
+    /// Saved as one line per mount: key, Kind, State, Id, Flags, separated by
+    /// StringTable.Text231().
+    /// </summary>
+    private struct MountRecord
+    {
+        public int Kind;
+        public int State;
+        public long Id; // Used as the identifier in the map
+        public int Flags;
+    }
+
+    // Save the dictionary to disk
+    private void SaveMounts()
+    {
+        using StreamWriter sw = new(Path.Combine(App.Data.n.b(), StringTable.Text415()));
+
+        foreach (KeyValuePair<long, MountRecord> kvp in mounts)
+        {
+            MountRecord val = kvp.Value;
+            sw.WriteLine($"{kvp.Key}{StringTable.Text231()}{val.Kind}{StringTable.Text231()}{val.State}{StringTable.Text231()}{val.Id}{StringTable.Text231()}{val.Flags}");
+        }
+    }
+
+    // Load the dictionary from disk
+    private Dictionary<long, MountRecord> LoadMounts()
+    {
+        string filePath = Path.Combine(App.Data.n.b(), StringTable.Text415());
+        if (!File.Exists(filePath)) return new Dictionary<long, MountRecord>();
+
+        var dict = new Dictionary<long, MountRecord>();
+        foreach (string line in File.ReadLines(filePath))
+        {
+            if (string.IsNullOrWhiteSpace(line)) continue;
+            // Lines are split on ',' and must have exactly five fields; other lines are skipped.
+            // The Parse calls use the current culture, which Main sets to invariant. A non-numeric
+            // field throws out of LoadMounts and SetUser.
+            string[] parts = line.Split(',');
+            if (parts.Length != 5) continue;
+
+            long mountActionId = long.Parse(parts[0]);
+            MountRecord info = new()
+            {
+                Kind = int.Parse(parts[1]),
+                State = int.Parse(parts[2]),
+                Id = long.Parse(parts[3]),
+                Flags = int.Parse(parts[4])
+            };
+            // A repeated key later in the file replaces the earlier entry.
+            dict[mountActionId] = info;
+        }
+        return dict;
+    }
+
+    /// <summary>
+    /// When controller.F() holds, or the mount is known but marked unavailable, the request is
+    /// answered at once with a 0 reply. For a known available mount, two 130004 and two 28002
+    /// packets are sent, then a 1 reply, and handlers are added for the replies that follow.
+    /// </summary>
+    private void OnDismountTrigger(Packet packet, IConnection dispatcher)
+    {
+        if (!serverState.G()) return;
+        if (packet.a() != GetCommandRouter()) return;
+
+        if (controller.F())
+        {
+            // The reply opcode is the request opcode plus one, so 130000 is answered on 130001 and
+            // 42081 on 42082.
+            var cancelPacket = new Packet(packet.A() + 1, GetCommandRouter(), StringTable.Text17());
+            cancelPacket.A((byte)0);
+            dispatcher.AddContinuation(() => MessageSender.SendReport2(cancelPacket));
+            return;
+        }
+
+        activeMountId = packet.H();
+        if (mounts.TryGetValue(activeMountId, out MountRecord _))
+        {
+            // A mount with no entry in mountStates counts as available.
+            if (mountStates.TryGetValue(activeMountId, out bool full) && !full)
+            {
+                var naPacket = new Packet(packet.A() + 1, GetCommandRouter(), StringTable.Text17());
+                naPacket.A((byte)0);
+                dispatcher.AddContinuation(() => MessageSender.SendReport2(naPacket)); // Full cancel
+                return;
+            }
+
+            // Set before the packets are queued, so OnMountFinished marks this mount's 130004
+            // Active.
+            awaitingResponse = true;
+
+            var naPacket3 = new Packet(130004, GetCommandRouter(), StringTable.Text17());
+            naPacket3.b(2);
+            naPacket3.b(7);
+            naPacket3.a(activeMountId);
+            naPacket3.b(0);
+            naPacket3.A((byte)0);
+            naPacket3.A((byte)0);
+            naPacket3.A((byte)1);
+            naPacket3.a(GetCommandRouter());
+            var naPacket2 = new Packet(130004, activeMountId, StringTable.Text17());
+            naPacket2.b(2);
+            naPacket2.b(0);
+            naPacket2.a(activeMountId);
+            naPacket2.b(32);
+            naPacket2.A((byte)0);
+            naPacket2.A((byte)0);
+            naPacket2.A((byte)1);
+            naPacket2.a(GetCommandRouter());
+
+            var naPacket4 = new Packet(28002, activeMountId, StringTable.Text17());
+            naPacket4.b(30);
+            naPacket4.b(0);
+            naPacket4.A((byte)0);
+            naPacket4.A((short)0);
+            var naPacket6 = new Packet(28002, GetCommandRouter(), StringTable.Text17());
+            naPacket6.b(21);
+            naPacket6.b(0);
+            naPacket6.A((byte)0);
+            naPacket6.A((short)0);
+
+            var naPacket5 = new Packet(packet.A() + 1, GetCommandRouter(), StringTable.Text17());
+            naPacket5.A((byte)1);
+
+            // The five packets go out in this order, with the plus-one reply last.
+            dispatcher.AddContinuation(() =>
+            {
+                MessageSender.SendReport2(naPacket3);
+                MessageSender.SendReport2(naPacket2);
+                MessageSender.SendReport2(naPacket4);
+                MessageSender.SendReport2(naPacket6);
+                MessageSender.SendReport2(naPacket5);
+            });
+
+            // Registered with true, for the 28002 and plus-one replies to this request.
+            GetHandlerRegistries().a().A(28002, OnCancelAfterDismount, true);
+            GetHandlerRegistries().a().A(packet.A() + 1, OnDismountDropdownClosed, true);
+        }
+    }
+
+    /// <summary>
+    /// OnDismountDropdownClosed also calls this with a PacketContext already marked ready. In that
+    /// case the packets are queued, the context is disconnected and activeMountId is cleared, and
+    /// no reply handlers are added.
+    /// </summary>
+    private void OnMountMenuOpen(Packet packet, IConnection dispatcher)
+    {
+        if (!serverState.G()) return;
+        if (packet.a() != GetCommandRouter() || activeMountId == 0) return;
+
+        if (mounts.TryGetValue(activeMountId, out MountRecord _))
+        {
+            if (!dispatcher.IsReady())
+            {
+                awaitingResponse = true;
+            }
+
+            // Copied so the 26004 handler keeps this id after activeMountId is reset to 0.
+            long targetId = activeMountId;
+
+            var naPacket = new Packet(130004, GetCommandRouter(), StringTable.Text17());
+            naPacket.b(0);
+            naPacket.b(0);
+            naPacket.a(0L);
+            naPacket.b(0);
+            naPacket.A((byte)0);
+
+            var naPacket3 = new Packet(130004, GetCommandRouter(), StringTable.Text17());
+            naPacket3.b(0);
+            naPacket3.b(5);
+            naPacket3.a(GetCommandRouter());
+            naPacket3.b(0);
+            naPacket3.A((byte)0);
+            naPacket3.A((byte)0);
+            naPacket3.A((byte)0);
+
+            var naPacket2 = new Packet(130004, activeMountId, StringTable.Text17());
+            naPacket2.b(0);
+            naPacket2.b(1);
+            naPacket2.a(activeMountId);
+            naPacket2.b(32);
+            naPacket2.A((byte)0);
+            naPacket2.A((byte)0);
+            naPacket2.A((byte)0);
+
+            var naPacket5 = new Packet(28002, GetCommandRouter(), StringTable.Text17());
+            naPacket5.b(21);
+            naPacket5.b(1);
+            naPacket5.A((byte)0);
+            naPacket5.A((short)0);
+
+            var naPacket4 = new Packet(packet.A() + 1, GetCommandRouter(), StringTable.Text17());
+            naPacket4.A((byte)1);
+            naPacket4.a(activeMountId);
+
+            dispatcher.AddContinuation(() =>
+            {
+                MessageSender.SendReport2(naPacket);
+                MessageSender.SendReport2(naPacket3);
+                MessageSender.SendReport2(naPacket2);
+                MessageSender.SendReport2(naPacket5);
+                MessageSender.SendReport2(naPacket4);
+            });
+
+            if (dispatcher.IsReady())
+            {
+                dispatcher.Disconnect();
+                activeMountId = 0;
+                return;
+            }
+
+            GetHandlerRegistries().a().A(28002, OnCancelAfterMount, true);
+            GetHandlerRegistries().a().A(packet.A() + 1, OnMountDropdownClosed, true);
+            GetHandlerRegistries().a().A(26034, OnDismountCheck, true);
+            // Reads two ints from the owner's 26004, marks it complete, and sends them back in a
+            // 26004 addressed to targetId.
+            GetHandlerRegistries().a().A(26004, (reply, replyDispatcher) =>
+            {
+                if (reply.a() != GetCommandRouter())
+                    return;
+
+                reply.e();
+                int first = reply.B(StringTable.Text17());
+                int second = reply.B(StringTable.Text17());
+                replyDispatcher.SetCompleted(true);
+
+                var ackPacket = new Packet(26004, targetId, StringTable.Text17());
+                ackPacket.A((byte)0);
+                ackPacket.b(first);
+                ackPacket.b(second);
+                MessageSender.SendReport2(ackPacket);
+            }, true);
+            GetHandlerRegistries().a().A(28722, OnTravelResend, true);
+        }
+    }
+
+    private void OnIdent(Packet packet, IConnection dispatcher)
+    {
+        if (!packet.F())
+            return;
+
+        packet.J();
+        packet.J();
+        packet.f();
+        packet.J();
+        packet.J();
+        packet.f();
+        packet.f();
+        packet.B(StringTable.Text17());
+
+        SetOwnerId(packet.H());
+    }
+
+    /// <summary>
+    /// A packet for the active mount is marked Active. One matching the owner id is also completed.
+    /// </summary>
+    private void OnCancelAfterDismount(Packet packet, IConnection dispatcher)
+    {
+        if (packet.a() == activeMountId)
+        {
+            dispatcher.SetResult(ConnectionMode.Active);
+        }
+        
+        if (packet.a() != GetCommandRouter()) return;
+
+        dispatcher.SetCompleted(true);
+        dispatcher.SetResult(ConnectionMode.Active);
+    }
+
+    /// <summary>
+    /// A 130001 whose F() is false runs OnMountMenuOpen with a locally built 130002 and a ready
+    /// context. awaitingResponse is cleared in every case.
+    /// </summary>
+    private void OnDismountDropdownClosed(Packet packet, IConnection dispatcher)
+    {
+        if (packet.A()==130001 && !packet.F())
+        {
+            var naPacket = new Packet(130002, GetCommandRouter(), StringTable.Text17());
+            var dispatcherInternal = new PacketContext(this, LogLevel.None);
+            dispatcherInternal.IsReady(true);
+            OnMountMenuOpen(naPacket, dispatcherInternal);
+        }
+        awaitingResponse = false;
+        
+        dispatcher.SetCompleted(true);
+        dispatcher.SetResult(ConnectionMode.Active);
+    }
+
+    /// <summary>
+    /// Same rules as OnCancelAfterDismount.
+    /// </summary>
+    private void OnCancelAfterMount(Packet packet, IConnection dispatcher)
+    {
+        if (packet.a() == activeMountId)
+        {
+            dispatcher.SetResult(ConnectionMode.Active);
+        }
+        
+        if (packet.a() != GetCommandRouter()) return;
+
+        dispatcher.SetCompleted(true);
+        dispatcher.SetResult(ConnectionMode.Active);
+    }
+
+    private void OnMountDropdownClosed(Packet packet, IConnection dispatcher)
+    {
+        awaitingResponse = false;
+        
+        dispatcher.SetCompleted(true);
+        dispatcher.SetResult(ConnectionMode.Active);
+        
+        activeMountId = 0; // Full reset for the next action
+    }
+    
+    private void OnDismountCheck(Packet packet, IConnection dispatcher)
+    {
+        if (packet.a() != GetCommandRouter()) return;
+        
+        dispatcher.SetCompleted(true);
+        dispatcher.SetResult(ConnectionMode.Active);
+    }
+    
+    private void OnTravelResend(Packet packet, IConnection dispatcher)
+    {
+        if (packet.a() != GetCommandRouter()) return;
+        
+        dispatcher.SetCompleted(true);
+        dispatcher.SetResult(ConnectionMode.Active);
+    }
+}

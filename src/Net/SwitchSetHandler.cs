@@ -1,0 +1,99 @@
+using System.Threading.Tasks;
+
+namespace App.Net;
+
+using App.Data;
+using App.Text;
+
+/// <summary>
+/// Answers a 23023 request for a device the controller knows with a locally built 23024 reply. It
+/// then rewrites and completes the next 23024 that arrives instead of handling it as usual.
+/// </summary>
+public class SwitchSetHandler : ClientHandler
+{
+    public const long FlagHigh = 3458764513820540928L;
+    public const long FlagLow = 1152921504606846977L;
+
+    private const string ModName = "SwitchSet";
+    private long ownerId;
+    private ServerState serverState;
+    private SwitchController controller;
+
+    public SwitchSetHandler(SwitchController controller, ServerState state)
+    {
+        serverState = state;
+        this.controller = controller;
+    }
+
+    public long GetCommandRouter()
+    {
+        return ownerId;
+    }
+
+    private void SetOwnerId(long value)
+    {
+        ownerId = value;
+    }
+
+    public override void SetUser(string _)
+    {
+        var events = GetHandlerRegistries();
+
+        events.a().A(49, OnIdent, false);
+        events.A().A(23023, SendPacketWithCallback, false);
+    }
+
+    /// <summary>
+    /// Acts only when serverState.f() holds, the packet matches the id captured in OnIdent, and the
+    /// device is known. Any other packet is left untouched.
+    /// </summary>
+    public void SendPacketWithCallback(Packet packet, IConnection dispatcher)
+    {
+        if (!serverState.f())
+            return;
+        if (packet.a() != GetCommandRouter())
+            return;
+
+        long device = packet.H();
+        PacketRecord targetDevice;
+        if (!controller.f().TryGetValue(device, out targetDevice)) return;
+
+        int state = targetDevice.GetLength();
+
+        var packet2 = new Packet(23024, GetCommandRouter(), StringTable.Text17());
+        packet2.A((byte)1);
+        packet2.b(state);
+
+        // The early reply is queued after a delay of at least one millisecond rather than sent
+        // inline from this handler.
+        _ = Task.Delay(1).ContinueWith(_ => MessageSender.SendReport2(packet2));
+
+        // This handler is registered with true, unlike the ones in SetUser.
+        GetHandlerRegistries().a().A(23024, (response, responseDispatcher) =>
+        {
+            response.a(StringTable.Text205());
+            responseDispatcher.SetResult(ConnectionMode.Active);
+            responseDispatcher.SetCompleted(true);
+        }, true);
+    }
+
+    /// <summary>
+    /// The reads must stay in this order. The owner id is read only after these fields, so dropping
+    /// or reordering one shifts it.
+    /// </summary>
+    private void OnIdent(Packet packet, IConnection dispatcher)
+    {
+        if (!packet.F())
+            return;
+        packet.J();
+        packet.J();
+        packet.f();
+        packet.J();
+        packet.J();
+        packet.f();
+        packet.f();
+        packet.B(StringTable.Text17());
+
+        SetOwnerId(packet.H());
+    }
+}

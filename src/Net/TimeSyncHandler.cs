@@ -1,0 +1,82 @@
+using System;
+
+namespace App.Net;
+
+using App.Data;
+using App.Text;
+
+/// <summary>
+/// Records when 265355786 was last seen and the id from the last 31 packet that passes the F()
+/// check.
+/// </summary>
+public class TimeSyncHandler : ClientHandler
+{
+    public const long FlagHigh = 3458764513820540928L;
+    public const long FlagLow = 1152921504606846977L;
+
+    private const string ModName = "SwitchSet";
+
+    private long ownerId;
+    private const int MountKind = 5;
+
+    private long lastMarkTime;
+    private long focusedId;
+
+    public long GetCommandRouter()
+    {
+        return ownerId;
+    }
+
+    private void SetOwnerId(long value)
+    {
+        ownerId = value;
+    }
+
+    public override void SetUser(string _)
+    {
+        GetHandlerRegistries().a().A(49, OnIdent, false); // ident
+        GetHandlerRegistries().A().A(265355786, OnTimeMark, false);
+        GetHandlerRegistries().a().A(31, OnFocus, false);
+    }
+
+    private void OnTimeMark(Packet packet, IConnection _)
+    {
+        // A tick is 100 ns, so dividing by 10000 gives milliseconds. DateTime.Now follows changes
+        // to the local clock.
+        lastMarkTime = DateTime.Now.Ticks / 10000L;
+    }
+
+    /// <summary>
+    /// Packets whose F() is false pass through unchanged. Otherwise the id is kept and the packet
+    /// is set to Idle.
+    /// </summary>
+    private void OnFocus(Packet packet, IConnection dispatcher)
+    {
+        if (!packet.F())
+            return;
+
+        focusedId = packet.H();
+
+        dispatcher.SetResult(ConnectionMode.Idle);
+    }
+
+    /// <summary>
+    /// Same read order as the other handlers; the owner id comes last.
+    /// </summary>
+    private void OnIdent(Packet packet, IConnection dispatcher)
+    {
+        if (!packet.F())
+            return;
+
+        packet.J();
+        packet.J();
+        packet.f();
+        packet.J();
+        packet.J();
+        packet.f();
+        packet.f();
+        packet.B(StringTable.Text17());
+
+        SetOwnerId(packet.H());
+    }
+}
