@@ -40,7 +40,7 @@ namespace App.Data
             StringBuilder buffer = new StringBuilder(BufferSize);
             // Text17 is the default, so a missing key and a key that holds that same text read the
             // same.
-            GetPrivateProfileString(section, key, StringTable.Text17, buffer, BufferSize, this.FilePath);
+            GetPrivateProfileString(section, key, StringTable.Text17(), buffer, BufferSize, this.FilePath);
             return buffer.ToString();
         }
         /// <summary>
@@ -51,7 +51,7 @@ namespace App.Data
             byte[] buffer = new byte[BufferSize];
             // A null key makes the API list every key name in the section, each ending in a null
             // character, with one more null at the end.
-            GetPrivateProfileString(section, null, StringTable.Text17, buffer, buffer.Length, this.FilePath);
+            GetPrivateProfileString(section, null, StringTable.Text17(), buffer, buffer.Length, this.FilePath);
             return SplitNullSeparated(buffer);
         }
 
@@ -62,7 +62,7 @@ namespace App.Data
         {
             byte[] buffer = new byte[BufferSize];
             // Null section and key list the section names in the same null-separated layout.
-            GetPrivateProfileString(null, null, StringTable.Text17, buffer, buffer.Length, this.FilePath);
+            GetPrivateProfileString(null, null, StringTable.Text17(), buffer, buffer.Length, this.FilePath);
             return SplitNullSeparated(buffer);
         }
 
@@ -132,12 +132,12 @@ namespace App.Data
         public bool IsKeyEmpty(string key, string section)
         {
             // Also true when the key exists but holds the default text.
-            return ReadValue(section, key) == StringTable.Text17;
+            return ReadValue(section, key) == StringTable.Text17();
         }
 
         public static string GetBaseDirectory()
         {
-            string? processPath = Environment.ProcessPath;
+            string? processPath = Environment.GetCommandLineArgs()[0];
             // A process path ending in Text121 is skipped. The entry assembly's location comes
             // next, and that can be empty in single-file builds, so AppContext.BaseDirectory is
             // the last fallback.

@@ -80,7 +80,7 @@ namespace App.Data
 
         public bool Contains(T item)
         {
-            return System.MemoryExtensions.Contains(new System.ReadOnlySpan<T>(Items), item, null);
+            return System.Array.IndexOf(Items, item) >= 0;
         }
     }
 }

@@ -48,13 +48,16 @@ public static class Launcher
             Application.SetCompatibleTextRenderingDefault(false);
 
             string[] args = Environment.GetCommandLineArgs();
-            string baseDirectory = n.b();
+            string baseDirectory = IniFile.GetBaseDirectory();
+            Directory.CreateDirectory(Path.Combine(baseDirectory, LogsFolder));
+            Trace.Listeners.Add(new FileTraceListener(Path.Combine(baseDirectory, LogsFolder, AppName + ".log"), true));
+            Trace.AutoFlush = true;
             dataDirectory = Path.Combine(baseDirectory, StringTable.Text47());
             dataFilePath = Path.Combine(dataDirectory, StringTable.Text48());
             secondaryDirectory = Path.Combine(dataDirectory, StringTable.Text49());
             secondaryFilePath = Path.Combine(secondaryDirectory, StringTable.Text50());
 
-            string proxyHost = App.Net.aR.B();
+            string proxyHost = App.Net.RelayConnection.ResolveServerAddress();
             int proxyPort = 11000;
             string clientExeName = StringTable.Text51();
             string gameDirectory = baseDirectory;
@@ -126,7 +129,7 @@ public static class Launcher
 
             // Plugins load with the base directory as the current directory. The switch to the
             // game directory comes only afterwards.
-            Directory.SetCurrentDirectory(n.b());
+            Directory.SetCurrentDirectory(IniFile.GetBaseDirectory());
             string clientPath = Path.Combine(gameDirectory, clientExeName);
             if (!File.Exists(clientPath))
             {
@@ -162,11 +165,11 @@ public static class Launcher
                 string proxyName = StringTable.Text79();
                 // Only the first resolved address is used. Any failure in this block stops before
                 // the client starts.
-                string resolvedAddress = Dns.GetHostEntry(StringTable.Text80()).AddressList[0].ToString();
-                var proxy = new App.Net.aR(Direction.Inbound, StringTable.Text81(), proxyHost, proxyPort, proxyName);
-                E.A(proxy);
-                clientArgs.Add(StringTable.Text82() + proxy.b().Address.ToString());
-                clientArgs.Add(StringTable.Text83() + proxy.b().Port.ToString());
+                string resolvedAddress = Dns.GetHostEntry(StringTable.Text80).AddressList[0].ToString();
+                var proxy = new App.Net.RelayConnection(Direction.Inbound, StringTable.Text81(), proxyHost, proxyPort, proxyName);
+                ProxyRegistry.Add(proxy);
+                clientArgs.Add(StringTable.Text82() + proxy.LocalEndPoint.Address.ToString());
+                clientArgs.Add(StringTable.Text83() + proxy.LocalEndPoint.Port.ToString());
                 clientArgs.Add(StringTable.Text84() + resolvedAddress);
                 clientArgs.Add(StringTable.Text62());
             }
@@ -319,7 +322,7 @@ public static class Launcher
         RegisterPlugin(StringTable.Text96(), controller);
         RegisterPlugin(StringTable.Text97(), new App.Net.an(state));
         RegisterPlugin(StringTable.Text98(), new App.Net.aK(state));
-        RegisterPlugin(StringTable.Text99(), new App.Net.aN());
+        RegisterPlugin(StringTable.Text99(), new App.Net.TimeSyncHandler());
         RegisterPlugin(StringTable.Text100(), sharedModule);
         RegisterPlugin(StringTable.Text101(), new App.Net.aj(state, sharedModule, controller));
         RegisterPlugin(StringTable.Text102(), new StompHandler(state));

@@ -28,7 +28,7 @@ internal static class NameGenerator
             throw new ArgumentException(StringTable.Text135);
         }
 
-        string name = StringTable.Text17;
+        string name = StringTable.Text17();
         if (Rng.Next() % 2 == 0)
         {
             name += FirstParts[Rng.Next(0, FirstParts.Length)].ToUpperInvariant();
@@ -47,7 +47,7 @@ internal static class NameGenerator
 
         if (name.Length < length)
         {
-            name += FirstParts[Rng.Next(0, 20)];
+            name += FirstParts[Rng.Next(0, FirstParts.Length)];
         }
 
         return name;

@@ -321,7 +321,7 @@ internal class RelayConnection : ProxyConnection
             // one carrying status 3.
             if (name != FromCodes([65, 117, 114, 97]) && name != FromCodes([76, 97, 117, 114, 97]))
             {
-                var reply = new Packet(OpCharacter, packet.Id, StringTable.Text17);
+                var reply = new Packet(OpCharacter, packet.Id, StringTable.Text17());
                 reply.PutByte(3);
                 data = reply.Build(0);
             }
@@ -351,7 +351,7 @@ internal class RelayConnection : ProxyConnection
 
                 ushort port = packet.GetUShort();
                 ushort secondPort = packet.GetUShort();
-                int state = packet.GetInt(StringTable.Text17);
+                int state = packet.GetInt(StringTable.Text17());
                 long stamp = packet.GetLong();
                 // Relays are reused per host and port, so repeated channel info does not open new
                 // listeners.
@@ -369,7 +369,7 @@ internal class RelayConnection : ProxyConnection
 
                 // The reply must repeat the fields in the order they were read; only the hosts and
                 // ports are replaced with the relays' local end points.
-                var reply = new Packet(packet.Op, packet.Id, StringTable.Text17);
+                var reply = new Packet(packet.Op, packet.Id, StringTable.Text17());
                 reply.PutBool(success);
                 reply.PutString(serverName);
                 reply.PutString(channelName);
@@ -411,7 +411,7 @@ internal class RelayConnection : ProxyConnection
 
                 // The reply uses the two-host layout, with the single relay's address and port
                 // written into both slots.
-                var reply = new Packet(packet.Op, packet.Id, StringTable.Text17);
+                var reply = new Packet(packet.Op, packet.Id, StringTable.Text17());
                 reply.PutBool(success);
                 reply.PutString(serverName);
                 reply.PutString(channelName);
@@ -434,7 +434,7 @@ internal class RelayConnection : ProxyConnection
                 ProxyRegistry.Add(proxy);
             }
 
-            var reply = new Packet(packet.Op, packet.Id, StringTable.Text17);
+            var reply = new Packet(packet.Op, packet.Id, StringTable.Text17());
             reply.PutString(proxy.LocalEndPoint.Address.ToString());
             reply.PutUShort((ushort)proxy.LocalEndPoint.Port);
             data = reply.Build(0);
