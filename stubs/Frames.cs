@@ -37,12 +37,13 @@ internal class Frames
         _channel = new PacketChannel(5 << 20, new HeaderCodec(seed), new PassthroughReader(seed));
         _channel.AddServerListener(OnFrame);
         _channel.AddClientListener(OnFrame);
+        new Thread(Pump) { IsBackground = true }.Start();
     }
 
     /// <summary>
     /// Reads until the other end closes; frames go to Received.
     /// </summary>
-    public void Pump()
+    private void Pump()
     {
         var buffer = new byte[65536];
         int read;

@@ -18,7 +18,7 @@ internal static class Client
         using var log = new StreamWriter(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "client.log")) { AutoFlush = true };
         log.WriteLine($"{DateTime.Now:HH:mm:ss.fff} connecting to {host}:{port}");
 
-        var channelInfo = new Packet(Connect(host, port, log, "login").WaitFor(49));
+        var channelInfo = new Packet(new Frames(new TcpClient(host, port), 0, false, log, "login").WaitFor(49));
         channelInfo.GetBool();
         channelInfo.GetString();
         channelInfo.GetString();
@@ -31,7 +31,7 @@ internal static class Client
         long character = channelInfo.GetLong();
         log.WriteLine($"{DateTime.Now:HH:mm:ss.fff} moving to {host}:{port}");
 
-        Frames channel = Connect(host, port, log, "channel");
+        var channel = new Frames(new TcpClient(host, port), 0, false, log, "channel");
         var record = new Packet(channel.WaitFor(130004));
         record.GetInt("kind");
         record.GetInt("state");
@@ -57,11 +57,4 @@ internal static class Client
 
     private static string Argument(string[] args, string prefix) =>
         args.First(arg => arg.StartsWith(prefix)).Substring(prefix.Length);
-
-    private static Frames Connect(string host, int port, TextWriter log, string name)
-    {
-        var frames = new Frames(new TcpClient(host, port), 0, false, log, name);
-        new Thread(frames.Pump) { IsBackground = true }.Start();
-        return frames;
-    }
 }

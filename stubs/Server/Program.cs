@@ -100,7 +100,6 @@ internal static class Server
                 frames.Send(mount);
             }
 
-            new Thread(frames.Pump) { IsBackground = true }.Start();
             foreach (var (payload, header) in frames.Received.GetConsumingEnumerable())
                 Task.Delay(_lag).ContinueWith(_ => Answer(frames, payload, header));
         }
