@@ -54,8 +54,10 @@ public class PluginTests : PluginTestBase
         line.Server.Send(Make(Marker, Owner));
         Assert.Equal(new[] { 130004, 130004, 130004, 28002, 130003, Marker }, Enumerable.Range(0, 6).Select(_ => NextOp(line.Client)));
 
-        // Refused with a 0 reply while busy, and when the mount is unavailable.
-        controller.A(60000);
+        // Refused with a 0 reply while busy, here for a minute, as no latency is known yet, and
+        // when the mount is unavailable.
+        line.Server.Send(Make(37002, Owner, 0L, 60000));
+        line.Client.WaitFor(37002);
         line.Client.Send(Make(130000, Owner, Mount));
         Assert.Equal(0, new Packet(line.Client.WaitFor(130001)).GetByte());
         controller.A(0);
