@@ -13,7 +13,7 @@ public class ServerState : ClientHandler
     private const int LatencySamples = 5;
 
     private readonly object _latencyLock = new();
-    private readonly IniFile _settings = new(Path.Combine(IniFile.GetBaseDirectory(), Path.Combine(StringTable.Text47(), StringTable.Text48())));
+    private readonly IniFile _settings = new(Path.Combine(IniFile.GetBaseDirectory(), StringTable.Text47(), StringTable.Text48()));
     private IntWindow _latency = new(LatencySamples);
 
     public ServerState()
