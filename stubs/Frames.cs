@@ -82,7 +82,7 @@ internal class Frames
     {
         while (Received.TryTake(out var frame, 10000))
         {
-            if (frame.Header.IsEncrypted ? op == 0 : frame.Payload.Length >= 12 && op == new Packet(frame.Payload).Op)
+            if (frame.Header.IsEncrypted ? op == 0 : op == PacketOf(frame.Payload, frame.Header)?.Op)
                 return frame.Payload;
         }
         throw new TimeoutException($"{_name}: no frame of op {op}");
@@ -96,10 +96,17 @@ internal class Frames
 
     private void Log(string what, byte[] payload, PacketHeader header)
     {
-        string frame = header.IsEncrypted || payload.Length < 12
+        Packet? packet = PacketOf(payload, header);
+        string frame = packet is null
             ? $"{header.Kind} frame, {payload.Length} bytes{(header.IsEncrypted ? ", encrypted" : "")}"
-            : $"op {new Packet(payload).Op} id {new Packet(payload).Id}, {payload.Length} bytes";
+            : $"op {packet.Op} id {packet.Id}, {payload.Length} bytes";
         lock (_log)
             _log.WriteLine($"{DateTime.Now:HH:mm:ss.fff} {_name} {what} {frame}");
     }
+
+    /// <summary>
+    /// The packet a frame holds; none for an encrypted frame or one shorter than a packet's op and id.
+    /// </summary>
+    private static Packet? PacketOf(byte[] payload, PacketHeader header) =>
+        header.IsEncrypted || payload.Length < 12 ? null : new Packet(payload);
 }
