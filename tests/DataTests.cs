@@ -25,6 +25,10 @@ public class DataTests
         Assert.Equal(new[] { "Count" }, ini.GetKeys("One"));
         ini.DeleteSection("Two");
         Assert.Equal(new[] { "One" }, ini.GetSections());
+        // A key list longer than 1024 characters still fits the 2048 characters a read may return.
+        var keys = Enumerable.Range(0, 30).Select(i => i.ToString().PadRight(40, 'k')).ToList();
+        keys.ForEach(key => ini.WriteValue("Long", key, 1));
+        Assert.Equal(keys, ini.GetKeys("Long"));
     }
 
     [Fact]

@@ -48,10 +48,10 @@ namespace App.Data
         /// </summary>
         public List<string> GetKeys(string section)
         {
-            byte[] buffer = new byte[BufferSize];
+            byte[] buffer = new byte[BufferSize * sizeof(char)];
             // A null key makes the API list every key name in the section, each ending in a null
             // character, with one more null at the end.
-            GetPrivateProfileString(section, null, StringTable.Text17(), buffer, buffer.Length, this.FilePath);
+            GetPrivateProfileString(section, null, StringTable.Text17(), buffer, BufferSize, this.FilePath);
             return SplitNullSeparated(buffer);
         }
 
@@ -60,9 +60,9 @@ namespace App.Data
         /// </summary>
         public List<string> GetSections()
         {
-            byte[] buffer = new byte[BufferSize];
+            byte[] buffer = new byte[BufferSize * sizeof(char)];
             // Null section and key list the section names in the same null-separated layout.
-            GetPrivateProfileString(null, null, StringTable.Text17(), buffer, buffer.Length, this.FilePath);
+            GetPrivateProfileString(null, null, StringTable.Text17(), buffer, BufferSize, this.FilePath);
             return SplitNullSeparated(buffer);
         }
 
