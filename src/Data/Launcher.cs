@@ -187,10 +187,11 @@ public static class Launcher
                     return;
                 }
 
-                // Blocks until the tray form closes. A client still running is then killed and the
-                // plugins are shut down.
+                // Blocks until the tray form closes. The form is then gone, so the client's exit no
+                // longer closes it; a client still running is killed and the plugins are shut down.
                 Application.Run(MainForm.B());
 
+                process.Exited -= OnClientExited;
                 if (process != null && !process.HasExited)
                 {
                     process.Kill();
