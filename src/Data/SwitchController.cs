@@ -25,13 +25,13 @@ public class SwitchController : ClientHandler
 
     private void OnRequest(Packet packet, IConnection _)
     {
-        _requestedDevice = packet.H();
+        _requestedDevice = packet.GetLong();
     }
 
     private void OnReply(Packet packet, IConnection _)
     {
-        if (packet.e() == 1)
-            _devices[_requestedDevice] = new PacketRecord(packet.B(StringTable.Text17()));
+        if (packet.GetByte() == 1)
+            _devices[_requestedDevice] = new PacketRecord(packet.GetInt(StringTable.Text17()));
     }
 
     public Dictionary<long, PacketRecord> f() => _devices;

@@ -73,46 +73,46 @@ public class MountingHandler : ClientHandler
     /// </summary>
     private void OnActionOptionSelected(Packet packet, IConnection _)
     {
-        if (!mounts.ContainsKey(packet.a()))
+        if (!mounts.ContainsKey(packet.Id))
             return;
         
-        if (mountStates.ContainsKey(packet.a()))
+        if (mountStates.ContainsKey(packet.Id))
         {
-            mountStates[packet.a()] = false;
+            mountStates[packet.Id] = false;
         } else
         {
-            mountStates.Add(packet.a(), false);
+            mountStates.Add(packet.Id, false);
         }
     }
 
     /// <summary>
-    /// A known mount is marked available only when packet.F() holds. Otherwise its stored state is
-    /// left as it was.
+    /// A known mount is marked available only when the packet's first bool is true. Otherwise its
+    /// stored state is left as it was.
     /// </summary>
     private void OnActionWindowOpen(Packet packet, IConnection _)
     {
-        if (!mounts.ContainsKey(packet.a()))
+        if (!mounts.ContainsKey(packet.Id))
             return;
 
-        if (!packet.F())
+        if (!packet.GetBool())
             return;
         
-        if (mountStates.ContainsKey(packet.a()))
+        if (mountStates.ContainsKey(packet.Id))
         {
-            mountStates[packet.a()] = true;
+            mountStates[packet.Id] = true;
         } else
         {
-            mountStates.Add(packet.a(), true);
+            mountStates.Add(packet.Id, true);
         }
     }
 
     private void OnEventText(Packet packet, IConnection dispatcher)
     {
-        if (packet.a() != GetCommandRouter())
+        if (packet.Id != GetCommandRouter())
             return;
 
-        packet.H();
-        int text = packet.B(StringTable.Text17());
+        packet.GetLong();
+        int text = packet.GetInt(StringTable.Text17());
 
         // The factor is 0.9 when serverState.H() holds, otherwise 1.1. For example, text 500 and
         // serverState.m() 200 give 500 - 180 = 320 or 500 - 220 = 280.
@@ -132,14 +132,14 @@ public class MountingHandler : ClientHandler
         // A 130004 for the active mount, arriving while a response is awaited, is marked Active
         // and is not parsed as a new mount.
         if (!serverState.G()) return;
-        if (activeMountId != 0 && activeMountId == packet.a() && awaitingResponse)
+        if (activeMountId != 0 && activeMountId == packet.Id && awaitingResponse)
         {
             dispatcher.SetResult(ConnectionMode.Active);
             return;
         }
 
         // Only packets matching the owner id are parsed for new mounts.
-        if (packet.a() != GetCommandRouter()) return;
+        if (packet.Id != GetCommandRouter()) return;
 
         if (awaitingResponse)
         {
@@ -151,21 +151,21 @@ public class MountingHandler : ClientHandler
         try
         {
             MountRecord infos = default;
-            infos.Kind = packet.B(StringTable.Text17());
+            infos.Kind = packet.GetInt(StringTable.Text17());
             // Only kinds 2 and 23 are recorded.
             if (infos.Kind != 2 && infos.Kind != 23) return;
-            infos.State = packet.B(StringTable.Text17());
-            infos.Id = packet.H();
+            infos.State = packet.GetInt(StringTable.Text17());
+            infos.Id = packet.GetLong();
             // Known ids return here, so the file is rewritten only when a new mount is added.
             if (mounts.ContainsKey(infos.Id)) return;
-            infos.Flags = packet.B(StringTable.Text17());
+            infos.Flags = packet.GetInt(StringTable.Text17());
             if (infos.Kind == 17)
             {
-                packet.e();
-                packet.e();
-                if (packet.e() == 1)
+                packet.GetByte();
+                packet.GetByte();
+                if (packet.GetByte() == 1)
                 {
-                    infos.Id = packet.H();
+                    infos.Id = packet.GetLong();
                     mounts[infos.Id] = infos;
                 }
             } else
@@ -243,26 +243,26 @@ public class MountingHandler : ClientHandler
     private void OnDismountTrigger(Packet packet, IConnection dispatcher)
     {
         if (!serverState.G()) return;
-        if (packet.a() != GetCommandRouter()) return;
+        if (packet.Id != GetCommandRouter()) return;
 
         if (controller.F())
         {
             // The reply opcode is the request opcode plus one, so 130000 is answered on 130001 and
             // 42081 on 42082.
-            var cancelPacket = new Packet(packet.A() + 1, GetCommandRouter(), StringTable.Text17());
-            cancelPacket.A((byte)0);
+            var cancelPacket = new Packet(packet.Op + 1, GetCommandRouter(), StringTable.Text17());
+            cancelPacket.PutByte(0);
             dispatcher.AddContinuation(() => MessageSender.SendReport2(cancelPacket));
             return;
         }
 
-        activeMountId = packet.H();
+        activeMountId = packet.GetLong();
         if (mounts.TryGetValue(activeMountId, out MountRecord _))
         {
             // A mount with no entry in mountStates counts as available.
             if (mountStates.TryGetValue(activeMountId, out bool full) && !full)
             {
-                var naPacket = new Packet(packet.A() + 1, GetCommandRouter(), StringTable.Text17());
-                naPacket.A((byte)0);
+                var naPacket = new Packet(packet.Op + 1, GetCommandRouter(), StringTable.Text17());
+                naPacket.PutByte(0);
                 dispatcher.AddContinuation(() => MessageSender.SendReport2(naPacket)); // Full cancel
                 return;
             }
@@ -272,37 +272,37 @@ public class MountingHandler : ClientHandler
             awaitingResponse = true;
 
             var naPacket3 = new Packet(130004, GetCommandRouter(), StringTable.Text17());
-            naPacket3.b(2);
-            naPacket3.b(7);
-            naPacket3.a(activeMountId);
-            naPacket3.b(0);
-            naPacket3.A((byte)0);
-            naPacket3.A((byte)0);
-            naPacket3.A((byte)1);
-            naPacket3.a(GetCommandRouter());
+            naPacket3.PutInt(2);
+            naPacket3.PutInt(7);
+            naPacket3.PutLong(activeMountId);
+            naPacket3.PutInt(0);
+            naPacket3.PutByte(0);
+            naPacket3.PutByte(0);
+            naPacket3.PutByte(1);
+            naPacket3.PutLong(GetCommandRouter());
             var naPacket2 = new Packet(130004, activeMountId, StringTable.Text17());
-            naPacket2.b(2);
-            naPacket2.b(0);
-            naPacket2.a(activeMountId);
-            naPacket2.b(32);
-            naPacket2.A((byte)0);
-            naPacket2.A((byte)0);
-            naPacket2.A((byte)1);
-            naPacket2.a(GetCommandRouter());
+            naPacket2.PutInt(2);
+            naPacket2.PutInt(0);
+            naPacket2.PutLong(activeMountId);
+            naPacket2.PutInt(32);
+            naPacket2.PutByte(0);
+            naPacket2.PutByte(0);
+            naPacket2.PutByte(1);
+            naPacket2.PutLong(GetCommandRouter());
 
             var naPacket4 = new Packet(28002, activeMountId, StringTable.Text17());
-            naPacket4.b(30);
-            naPacket4.b(0);
-            naPacket4.A((byte)0);
-            naPacket4.A((short)0);
+            naPacket4.PutInt(30);
+            naPacket4.PutInt(0);
+            naPacket4.PutByte(0);
+            naPacket4.PutShort(0);
             var naPacket6 = new Packet(28002, GetCommandRouter(), StringTable.Text17());
-            naPacket6.b(21);
-            naPacket6.b(0);
-            naPacket6.A((byte)0);
-            naPacket6.A((short)0);
+            naPacket6.PutInt(21);
+            naPacket6.PutInt(0);
+            naPacket6.PutByte(0);
+            naPacket6.PutShort(0);
 
-            var naPacket5 = new Packet(packet.A() + 1, GetCommandRouter(), StringTable.Text17());
-            naPacket5.A((byte)1);
+            var naPacket5 = new Packet(packet.Op + 1, GetCommandRouter(), StringTable.Text17());
+            naPacket5.PutByte(1);
 
             // The five packets go out in this order, with the plus-one reply last.
             dispatcher.AddContinuation(() =>
@@ -316,7 +316,7 @@ public class MountingHandler : ClientHandler
 
             // Registered with true, for the 28002 and plus-one replies to this request.
             GetHandlerRegistries().a().A(28002, OnCancelAfterDismount, true);
-            GetHandlerRegistries().a().A(packet.A() + 1, OnDismountDropdownClosed, true);
+            GetHandlerRegistries().a().A(packet.Op + 1, OnDismountDropdownClosed, true);
         }
     }
 
@@ -328,7 +328,7 @@ public class MountingHandler : ClientHandler
     private void OnMountMenuOpen(Packet packet, IConnection dispatcher)
     {
         if (!serverState.G()) return;
-        if (packet.a() != GetCommandRouter() || activeMountId == 0) return;
+        if (packet.Id != GetCommandRouter() || activeMountId == 0) return;
 
         if (mounts.TryGetValue(activeMountId, out MountRecord _))
         {
@@ -341,39 +341,39 @@ public class MountingHandler : ClientHandler
             long targetId = activeMountId;
 
             var naPacket = new Packet(130004, GetCommandRouter(), StringTable.Text17());
-            naPacket.b(0);
-            naPacket.b(0);
-            naPacket.a(0L);
-            naPacket.b(0);
-            naPacket.A((byte)0);
+            naPacket.PutInt(0);
+            naPacket.PutInt(0);
+            naPacket.PutLong(0L);
+            naPacket.PutInt(0);
+            naPacket.PutByte(0);
 
             var naPacket3 = new Packet(130004, GetCommandRouter(), StringTable.Text17());
-            naPacket3.b(0);
-            naPacket3.b(5);
-            naPacket3.a(GetCommandRouter());
-            naPacket3.b(0);
-            naPacket3.A((byte)0);
-            naPacket3.A((byte)0);
-            naPacket3.A((byte)0);
+            naPacket3.PutInt(0);
+            naPacket3.PutInt(5);
+            naPacket3.PutLong(GetCommandRouter());
+            naPacket3.PutInt(0);
+            naPacket3.PutByte(0);
+            naPacket3.PutByte(0);
+            naPacket3.PutByte(0);
 
             var naPacket2 = new Packet(130004, activeMountId, StringTable.Text17());
-            naPacket2.b(0);
-            naPacket2.b(1);
-            naPacket2.a(activeMountId);
-            naPacket2.b(32);
-            naPacket2.A((byte)0);
-            naPacket2.A((byte)0);
-            naPacket2.A((byte)0);
+            naPacket2.PutInt(0);
+            naPacket2.PutInt(1);
+            naPacket2.PutLong(activeMountId);
+            naPacket2.PutInt(32);
+            naPacket2.PutByte(0);
+            naPacket2.PutByte(0);
+            naPacket2.PutByte(0);
 
             var naPacket5 = new Packet(28002, GetCommandRouter(), StringTable.Text17());
-            naPacket5.b(21);
-            naPacket5.b(1);
-            naPacket5.A((byte)0);
-            naPacket5.A((short)0);
+            naPacket5.PutInt(21);
+            naPacket5.PutInt(1);
+            naPacket5.PutByte(0);
+            naPacket5.PutShort(0);
 
-            var naPacket4 = new Packet(packet.A() + 1, GetCommandRouter(), StringTable.Text17());
-            naPacket4.A((byte)1);
-            naPacket4.a(activeMountId);
+            var naPacket4 = new Packet(packet.Op + 1, GetCommandRouter(), StringTable.Text17());
+            naPacket4.PutByte(1);
+            naPacket4.PutLong(activeMountId);
 
             dispatcher.AddContinuation(() =>
             {
@@ -392,24 +392,24 @@ public class MountingHandler : ClientHandler
             }
 
             GetHandlerRegistries().a().A(28002, OnCancelAfterMount, true);
-            GetHandlerRegistries().a().A(packet.A() + 1, OnMountDropdownClosed, true);
+            GetHandlerRegistries().a().A(packet.Op + 1, OnMountDropdownClosed, true);
             GetHandlerRegistries().a().A(26034, OnDismountCheck, true);
             // Reads two ints from the owner's 26004, marks it complete, and sends them back in a
             // 26004 addressed to targetId.
             GetHandlerRegistries().a().A(26004, (reply, replyDispatcher) =>
             {
-                if (reply.a() != GetCommandRouter())
+                if (reply.Id != GetCommandRouter())
                     return;
 
-                reply.e();
-                int first = reply.B(StringTable.Text17());
-                int second = reply.B(StringTable.Text17());
+                reply.GetByte();
+                int first = reply.GetInt(StringTable.Text17());
+                int second = reply.GetInt(StringTable.Text17());
                 replyDispatcher.SetCompleted(true);
 
                 var ackPacket = new Packet(26004, targetId, StringTable.Text17());
-                ackPacket.A((byte)0);
-                ackPacket.b(first);
-                ackPacket.b(second);
+                ackPacket.PutByte(0);
+                ackPacket.PutInt(first);
+                ackPacket.PutInt(second);
                 MessageSender.SendReport2(ackPacket);
             }, true);
             GetHandlerRegistries().a().A(28722, OnTravelResend, true);
@@ -418,19 +418,19 @@ public class MountingHandler : ClientHandler
 
     private void OnIdent(Packet packet, IConnection dispatcher)
     {
-        if (!packet.F())
+        if (!packet.GetBool())
             return;
 
-        packet.J();
-        packet.J();
-        packet.f();
-        packet.J();
-        packet.J();
-        packet.f();
-        packet.f();
-        packet.B(StringTable.Text17());
+        packet.GetString();
+        packet.GetString();
+        packet.GetShort();
+        packet.GetString();
+        packet.GetString();
+        packet.GetShort();
+        packet.GetShort();
+        packet.GetInt(StringTable.Text17());
 
-        SetOwnerId(packet.H());
+        SetOwnerId(packet.GetLong());
     }
 
     /// <summary>
@@ -438,24 +438,24 @@ public class MountingHandler : ClientHandler
     /// </summary>
     private void OnCancelAfterDismount(Packet packet, IConnection dispatcher)
     {
-        if (packet.a() == activeMountId)
+        if (packet.Id == activeMountId)
         {
             dispatcher.SetResult(ConnectionMode.Active);
         }
         
-        if (packet.a() != GetCommandRouter()) return;
+        if (packet.Id != GetCommandRouter()) return;
 
         dispatcher.SetCompleted(true);
         dispatcher.SetResult(ConnectionMode.Active);
     }
 
     /// <summary>
-    /// A 130001 whose F() is false runs OnMountMenuOpen with a locally built 130002 and a ready
-    /// context. awaitingResponse is cleared in every case.
+    /// A 130001 whose first bool is false runs OnMountMenuOpen with a locally built 130002 and a
+    /// ready context. awaitingResponse is cleared in every case.
     /// </summary>
     private void OnDismountDropdownClosed(Packet packet, IConnection dispatcher)
     {
-        if (packet.A()==130001 && !packet.F())
+        if (packet.Op==130001 && !packet.GetBool())
         {
             var naPacket = new Packet(130002, GetCommandRouter(), StringTable.Text17());
             var dispatcherInternal = new PacketContext(this, LogLevel.None);
@@ -473,12 +473,12 @@ public class MountingHandler : ClientHandler
     /// </summary>
     private void OnCancelAfterMount(Packet packet, IConnection dispatcher)
     {
-        if (packet.a() == activeMountId)
+        if (packet.Id == activeMountId)
         {
             dispatcher.SetResult(ConnectionMode.Active);
         }
         
-        if (packet.a() != GetCommandRouter()) return;
+        if (packet.Id != GetCommandRouter()) return;
 
         dispatcher.SetCompleted(true);
         dispatcher.SetResult(ConnectionMode.Active);
@@ -496,7 +496,7 @@ public class MountingHandler : ClientHandler
     
     private void OnDismountCheck(Packet packet, IConnection dispatcher)
     {
-        if (packet.a() != GetCommandRouter()) return;
+        if (packet.Id != GetCommandRouter()) return;
         
         dispatcher.SetCompleted(true);
         dispatcher.SetResult(ConnectionMode.Active);
@@ -504,7 +504,7 @@ public class MountingHandler : ClientHandler
     
     private void OnTravelResend(Packet packet, IConnection dispatcher)
     {
-        if (packet.a() != GetCommandRouter()) return;
+        if (packet.Id != GetCommandRouter()) return;
         
         dispatcher.SetCompleted(true);
         dispatcher.SetResult(ConnectionMode.Active);

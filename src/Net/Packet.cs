@@ -77,21 +77,6 @@ public class Packet
         return data;
     }
 
-    // The short names the handlers call.
-    public long a() => Id;
-    public int A() => Op;
-    public bool F() => GetBool();
-    public long H() => GetLong();
-    public string J() => GetString();
-    public short f() => GetShort();
-    public byte e() => GetByte();
-    public int B(string name) => GetInt(name);
-    public void A(byte value) => PutByte(value);
-    public void A(short value) => PutShort(value);
-    public void b(int value) => PutInt(value);
-    public void a(long value) => PutLong(value);
-    public void a(string value) => PutString(value);
-
     private void Put(byte type, byte[] value)
     {
         _body.WriteByte(type);

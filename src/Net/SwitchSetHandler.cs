@@ -51,18 +51,18 @@ public class SwitchSetHandler : ClientHandler
     {
         if (!serverState.f())
             return;
-        if (packet.a() != GetCommandRouter())
+        if (packet.Id != GetCommandRouter())
             return;
 
-        long device = packet.H();
+        long device = packet.GetLong();
         PacketRecord targetDevice;
         if (!controller.f().TryGetValue(device, out targetDevice)) return;
 
         int state = targetDevice.GetLength();
 
         var packet2 = new Packet(23024, GetCommandRouter(), StringTable.Text17());
-        packet2.A((byte)1);
-        packet2.b(state);
+        packet2.PutByte(1);
+        packet2.PutInt(state);
 
         // The early reply is queued after a delay of at least one millisecond rather than sent
         // inline from this handler.
@@ -71,7 +71,7 @@ public class SwitchSetHandler : ClientHandler
         // This handler is registered with true, unlike the ones in SetUser.
         GetHandlerRegistries().a().A(23024, (response, responseDispatcher) =>
         {
-            response.a(StringTable.Text205());
+            response.PutString(StringTable.Text205());
             responseDispatcher.SetResult(ConnectionMode.Active);
             responseDispatcher.SetCompleted(true);
         }, true);
@@ -83,17 +83,17 @@ public class SwitchSetHandler : ClientHandler
     /// </summary>
     private void OnIdent(Packet packet, IConnection dispatcher)
     {
-        if (!packet.F())
+        if (!packet.GetBool())
             return;
-        packet.J();
-        packet.J();
-        packet.f();
-        packet.J();
-        packet.J();
-        packet.f();
-        packet.f();
-        packet.B(StringTable.Text17());
+        packet.GetString();
+        packet.GetString();
+        packet.GetShort();
+        packet.GetString();
+        packet.GetString();
+        packet.GetShort();
+        packet.GetShort();
+        packet.GetInt(StringTable.Text17());
 
-        SetOwnerId(packet.H());
+        SetOwnerId(packet.GetLong());
     }
 }

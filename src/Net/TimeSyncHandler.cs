@@ -6,8 +6,8 @@ using App.Data;
 using App.Text;
 
 /// <summary>
-/// Records when 265355786 was last seen and the id from the last 31 packet that passes the F()
-/// check.
+/// Records when 265355786 was last seen and the id from the last 31 packet whose first bool is
+/// true.
 /// </summary>
 public class TimeSyncHandler : ClientHandler
 {
@@ -47,15 +47,15 @@ public class TimeSyncHandler : ClientHandler
     }
 
     /// <summary>
-    /// Packets whose F() is false pass through unchanged. Otherwise the id is kept and the packet
-    /// is set to Idle.
+    /// Packets whose first bool is false pass through unchanged. Otherwise the id is kept and the
+    /// packet is set to Idle.
     /// </summary>
     private void OnFocus(Packet packet, IConnection dispatcher)
     {
-        if (!packet.F())
+        if (!packet.GetBool())
             return;
 
-        focusedId = packet.H();
+        focusedId = packet.GetLong();
 
         dispatcher.SetResult(ConnectionMode.Idle);
     }
@@ -65,18 +65,18 @@ public class TimeSyncHandler : ClientHandler
     /// </summary>
     private void OnIdent(Packet packet, IConnection dispatcher)
     {
-        if (!packet.F())
+        if (!packet.GetBool())
             return;
 
-        packet.J();
-        packet.J();
-        packet.f();
-        packet.J();
-        packet.J();
-        packet.f();
-        packet.f();
-        packet.B(StringTable.Text17());
+        packet.GetString();
+        packet.GetString();
+        packet.GetShort();
+        packet.GetString();
+        packet.GetString();
+        packet.GetShort();
+        packet.GetShort();
+        packet.GetInt(StringTable.Text17());
 
-        SetOwnerId(packet.H());
+        SetOwnerId(packet.GetLong());
     }
 }
