@@ -118,15 +118,15 @@ public class PluginTests : PluginTestBase
     [Fact]
     public void OnceHandlerGoesAfterTheRunInWhichItCompleted()
     {
-        var handlers = Register(new ClientHandler()).GetHandlerRegistries().a();
+        var handlers = Register(new ClientHandler()).GetHandlerRegistries().Server();
         var runs = new List<string>();
-        handlers.A(Marker, (_, context) =>
+        handlers.Add(Marker, (_, context) =>
         {
             runs.Add("completes");
             context.SetCompleted(true);
-            handlers.A(Marker, (_, _) => runs.Add("added"), false);
+            handlers.Add(Marker, (_, _) => runs.Add("added"), false);
         }, true);
-        handlers.A(Marker, (_, _) => runs.Add("stays"), true);
+        handlers.Add(Marker, (_, _) => runs.Add("stays"), true);
 
         HandleServer(Make(Marker, Owner));
         HandleServer(Make(Marker, Owner));

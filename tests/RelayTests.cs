@@ -13,8 +13,8 @@ public class RelayTests : PluginTestBase
         var line = Open();
         var handlers = Register(new ClientHandler()).GetHandlerRegistries();
         var seen = new List<int>();
-        handlers.A().A(1000, (packet, _) => seen.Add(packet.GetInt("n")), false);
-        handlers.a().A(1001, (_, context) => context.SetResult(ConnectionMode.Active), false);
+        handlers.Client().Add(1000, (packet, _) => seen.Add(packet.GetInt("n")), false);
+        handlers.Server().Add(1001, (_, context) => context.SetResult(ConnectionMode.Active), false);
         int latency = 0;
         RelayConnection.LatencyMeasured += measured => latency = measured;
 

@@ -19,8 +19,8 @@ public class SwitchController : ClientHandler
 
     public override void SetUser(string _)
     {
-        GetHandlerRegistries().A().A(23023, OnRequest, false);
-        GetHandlerRegistries().a().A(23024, OnReply, false);
+        GetHandlerRegistries().Client().Add(23023, OnRequest, false);
+        GetHandlerRegistries().Server().Add(23024, OnReply, false);
     }
 
     private void OnRequest(Packet packet, IConnection _)

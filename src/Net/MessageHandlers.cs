@@ -22,12 +22,12 @@ public class MessageHandlers
     /// <summary>
     /// Handlers of packets from the server.
     /// </summary>
-    public HandlerRegistry a() => _server;
+    public HandlerRegistry Server() => _server;
 
     /// <summary>
     /// Handlers of packets from the client.
     /// </summary>
-    public HandlerRegistry A() => _client;
+    public HandlerRegistry Client() => _client;
 
     public void RemoveAll()
     {
@@ -78,7 +78,7 @@ public class HandlerRegistry
         _owner = owner;
     }
 
-    public void A(int op, Action<Packet, IConnection> action, bool once)
+    public void Add(int op, Action<Packet, IConnection> action, bool once)
     {
         lock (_handlers)
             _handlers.Add(new Handler(_owner, op, action, once));

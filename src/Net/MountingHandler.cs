@@ -55,17 +55,17 @@ public class MountingHandler : ClientHandler
         // the saved mounts.
         mounts = LoadMounts();
 
-        GetHandlerRegistries().a().A(49,    OnIdent,                false); // ident
-        GetHandlerRegistries().a().A(37002, OnEventText,            false);
-        GetHandlerRegistries().a().A(21503, OnActionWindowOpen,     false);
-        GetHandlerRegistries().a().A(21507, OnActionOptionSelected, false);
+        GetHandlerRegistries().Server().Add(49,    OnIdent,                false); // ident
+        GetHandlerRegistries().Server().Add(37002, OnEventText,            false);
+        GetHandlerRegistries().Server().Add(21503, OnActionWindowOpen,     false);
+        GetHandlerRegistries().Server().Add(21507, OnActionOptionSelected, false);
 
-        GetHandlerRegistries().A().A(130000, OnDismountTrigger, false);
-        GetHandlerRegistries().A().A(42081,  OnDismountTrigger, false);
-        GetHandlerRegistries().A().A(42084,  OnMountMenuOpen,   false);
-        GetHandlerRegistries().A().A(130002, OnMountMenuOpen,   false);
+        GetHandlerRegistries().Client().Add(130000, OnDismountTrigger, false);
+        GetHandlerRegistries().Client().Add(42081,  OnDismountTrigger, false);
+        GetHandlerRegistries().Client().Add(42084,  OnMountMenuOpen,   false);
+        GetHandlerRegistries().Client().Add(130002, OnMountMenuOpen,   false);
 
-        GetHandlerRegistries().a().A(130004, OnMountFinished, false);
+        GetHandlerRegistries().Server().Add(130004, OnMountFinished, false);
     }
 
     /// <summary>
@@ -315,8 +315,8 @@ public class MountingHandler : ClientHandler
             });
 
             // Registered with true, for the 28002 and plus-one replies to this request.
-            GetHandlerRegistries().a().A(28002, OnCancelAfterDismount, true);
-            GetHandlerRegistries().a().A(packet.Op + 1, OnDismountDropdownClosed, true);
+            GetHandlerRegistries().Server().Add(28002, OnCancelAfterDismount, true);
+            GetHandlerRegistries().Server().Add(packet.Op + 1, OnDismountDropdownClosed, true);
         }
     }
 
@@ -391,12 +391,12 @@ public class MountingHandler : ClientHandler
                 return;
             }
 
-            GetHandlerRegistries().a().A(28002, OnCancelAfterMount, true);
-            GetHandlerRegistries().a().A(packet.Op + 1, OnMountDropdownClosed, true);
-            GetHandlerRegistries().a().A(26034, OnDismountCheck, true);
+            GetHandlerRegistries().Server().Add(28002, OnCancelAfterMount, true);
+            GetHandlerRegistries().Server().Add(packet.Op + 1, OnMountDropdownClosed, true);
+            GetHandlerRegistries().Server().Add(26034, OnDismountCheck, true);
             // Reads two ints from the owner's 26004, marks it complete, and sends them back in a
             // 26004 addressed to targetId.
-            GetHandlerRegistries().a().A(26004, (reply, replyDispatcher) =>
+            GetHandlerRegistries().Server().Add(26004, (reply, replyDispatcher) =>
             {
                 if (reply.Id != GetCommandRouter())
                     return;
@@ -412,7 +412,7 @@ public class MountingHandler : ClientHandler
                 ackPacket.PutInt(second);
                 MessageSender.SendReport2(ackPacket);
             }, true);
-            GetHandlerRegistries().a().A(28722, OnTravelResend, true);
+            GetHandlerRegistries().Server().Add(28722, OnTravelResend, true);
         }
     }
 

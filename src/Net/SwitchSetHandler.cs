@@ -39,8 +39,8 @@ public class SwitchSetHandler : ClientHandler
     {
         var events = GetHandlerRegistries();
 
-        events.a().A(49, OnIdent, false);
-        events.A().A(23023, SendPacketWithCallback, false);
+        events.Server().Add(49, OnIdent, false);
+        events.Client().Add(23023, SendPacketWithCallback, false);
     }
 
     /// <summary>
@@ -69,7 +69,7 @@ public class SwitchSetHandler : ClientHandler
         _ = Task.Delay(1).ContinueWith(_ => MessageSender.SendReport2(packet2));
 
         // This handler is registered with true, unlike the ones in SetUser.
-        GetHandlerRegistries().a().A(23024, (response, responseDispatcher) =>
+        GetHandlerRegistries().Server().Add(23024, (response, responseDispatcher) =>
         {
             response.PutString(StringTable.Text205());
             responseDispatcher.SetResult(ConnectionMode.Active);

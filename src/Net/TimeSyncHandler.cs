@@ -34,9 +34,9 @@ public class TimeSyncHandler : ClientHandler
 
     public override void SetUser(string _)
     {
-        GetHandlerRegistries().a().A(49, OnIdent, false); // ident
-        GetHandlerRegistries().A().A(265355786, OnTimeMark, false);
-        GetHandlerRegistries().a().A(31, OnFocus, false);
+        GetHandlerRegistries().Server().Add(49, OnIdent, false); // ident
+        GetHandlerRegistries().Client().Add(265355786, OnTimeMark, false);
+        GetHandlerRegistries().Server().Add(31, OnFocus, false);
     }
 
     private void OnTimeMark(Packet packet, IConnection _)
