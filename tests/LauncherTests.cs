@@ -23,10 +23,10 @@ public class LauncherTests
             main.Start();
             Assert.True(main.Join(60000));
 
-            Assert.True(MainForm.B().IsDisposed);
-            Assert.Equal(15, MainForm.B().Plugins.Count);
-            Assert.Equal(StringTable.Text95(), MainForm.B().Plugins[0]);
-            Assert.Equal(c.A().Select(plugin => plugin.Name), MainForm.B().Plugins.Cast<string>());
+            Assert.True(MainForm.GetForm().IsDisposed);
+            Assert.Equal(15, MainForm.GetForm().Plugins.Count);
+            Assert.Equal(StringTable.Text95(), MainForm.GetForm().Plugins[0]);
+            Assert.Equal(PluginRegistry.GetAll().Select(plugin => plugin.Name), MainForm.GetForm().Plugins.Cast<string>());
             var context = new PacketContext(this, LogLevel.None);
             MessageHandlers.HandleServer(TestRelay.Make(31, 1, true, 1L).Build(0), context);
             Assert.Equal(ConnectionMode.Forward, context.Mode);

@@ -39,7 +39,7 @@ public class PluginTests : PluginTestBase
         line.Server.Send(Make(130004, Owner, 2, 0, Mount, 0));
         line.Client.WaitFor(130004);
         Assert.Equal($"{Mount},2,0,{Mount},0", File.ReadAllText(mountsFile).Trim());
-        first.a();
+        first.Shutdown();
 
         Register(new MountingHandler(state, controller));
         line.Server.Send(ChannelInfo("any", 1));

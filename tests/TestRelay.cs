@@ -82,7 +82,7 @@ internal sealed class TestRelay
 }
 
 /// <summary>
-/// Registers plugins as Launcher does, through SetUser, and shuts them down after each test.
+/// Registers plugins as Launcher does, through Start, and shuts them down after each test.
 /// </summary>
 public abstract class PluginTestBase : IDisposable
 {
@@ -90,10 +90,10 @@ public abstract class PluginTestBase : IDisposable
 
     protected T Register<T>(T plugin) where T : ClientHandler
     {
-        plugin.SetUser(typeof(T).Name);
+        plugin.Start(typeof(T).Name);
         _plugins.Add(plugin);
         return plugin;
     }
 
-    public void Dispose() => _plugins.ForEach(plugin => plugin.a());
+    public void Dispose() => _plugins.ForEach(plugin => plugin.Shutdown());
 }

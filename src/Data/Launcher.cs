@@ -137,8 +137,8 @@ public static class Launcher
                 return;
             }
 
-            // Set before LoadPlugins, which passes plugin names to MainForm.A.
-            MainForm.A(new TrayForm());
+            // Set before LoadPlugins, which passes plugin names to MainForm.AddPlugin.
+            MainForm.SetForm(new TrayForm());
 
             try
             {
@@ -189,7 +189,7 @@ public static class Launcher
 
                 // Blocks until the tray form closes. The form is then gone, so the client's exit no
                 // longer closes it; a client still running is killed and the plugins are shut down.
-                Application.Run(MainForm.B());
+                Application.Run(MainForm.GetForm());
 
                 process.Exited -= OnClientExited;
                 if (process != null && !process.HasExited)
@@ -261,7 +261,7 @@ public static class Launcher
     private static void OnClientExited(object sender, EventArgs e)
     {
         // Exited is raised off the UI thread, so the form call goes through Invoke.
-        MainForm.B().Invoke(new System.Windows.Forms.MethodInvoker(() => MainForm.B().a()));
+        MainForm.GetForm().Invoke(new System.Windows.Forms.MethodInvoker(() => MainForm.GetForm().Close()));
     }
 
     /// <summary>
@@ -290,27 +290,27 @@ public static class Launcher
     {
         try
         {
-            if (plugin.Flags())
+            if (plugin.IsListed())
             {
-                MainForm.A(name);
+                MainForm.AddPlugin(name);
             }
-            c.A(name, plugin);
+            PluginRegistry.Add(name, plugin);
         }
         catch (ReflectionTypeLoadException ex)
         {
-            MainForm.A(StringTable.Text93());
+            MainForm.AddPlugin(StringTable.Text93());
             MessageBox.Show(ex.Message, StringTable.Text93(), MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
         catch (Exception ex)
         {
-            MainForm.A(StringTable.Text94());
+            MainForm.AddPlugin(StringTable.Text94());
             MessageBox.Show(ex.Message, StringTable.Text94(), MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
 
     /// <summary>
-    /// ServerState and SwitchController are created first and shared by the handlers. c.a() runs
-    /// only after every registration.
+    /// ServerState and SwitchController are created first and shared by the handlers.
+    /// PluginRegistry.StartAll() runs only after every registration.
     /// </summary>
     private static void LoadPlugins()
     {
@@ -334,7 +334,7 @@ public static class Launcher
         RegisterPlugin(StringTable.Text106(), new SwitchSetHandler(controller, state));
         RegisterPlugin(StringTable.Text107(), new MountingHandler(state, controller));
         RegisterPlugin(StringTable.Text108(), new App.Net.am(state, controller));
-        c.a();
+        PluginRegistry.StartAll();
     }
 
     /// <summary>
@@ -342,11 +342,11 @@ public static class Launcher
     /// </summary>
     private static void ShutdownPlugins()
     {
-        foreach (Plugin plugin in c.A())
+        foreach (Plugin plugin in PluginRegistry.GetAll())
         {
             try
             {
-                plugin.a().a();
+                plugin.Session.Shutdown();
             }
             catch (Exception)
             {

@@ -5,45 +5,43 @@ public interface ISession
     /// <summary>
     /// True when the plugin is listed in the window.
     /// </summary>
-    bool Flags();
+    bool IsListed();
 
-    void SetUser(string name);
+    void Start(string name);
 
     /// <summary>
     /// Shuts the plugin down.
     /// </summary>
-    void a();
+    void Shutdown();
 }
 
 public class Plugin
 {
-    private readonly ISession _session;
-
     public Plugin(string name, ISession session)
     {
         Name = name;
-        _session = session;
+        Session = session;
     }
 
     public string Name { get; }
 
-    public ISession a() => _session;
+    public ISession Session { get; }
 }
 
 /// <summary>
 /// The registered plugins, in order; a name may repeat.
 /// </summary>
-public static class c
+public static class PluginRegistry
 {
     private static readonly List<Plugin> Plugins = new();
 
-    public static void A(string name, ISession session) => Plugins.Add(new Plugin(name, session));
+    public static void Add(string name, ISession session) => Plugins.Add(new Plugin(name, session));
 
-    public static List<Plugin> A() => Plugins;
+    public static List<Plugin> GetAll() => Plugins;
 
-    public static void a()
+    public static void StartAll()
     {
         foreach (Plugin plugin in Plugins)
-            plugin.a().SetUser(plugin.Name);
+            plugin.Session.Start(plugin.Name);
     }
 }

@@ -17,7 +17,7 @@ public class SwitchController : ClientHandler
     {
     }
 
-    public override void SetUser(string _)
+    public override void Start(string _)
     {
         GetHandlerRegistries().Client().Add(23023, OnRequest, false);
         GetHandlerRegistries().Server().Add(23024, OnReply, false);

@@ -14,17 +14,15 @@ internal class TrayForm : Form
     }
 
     public ListBox.ObjectCollection Plugins => _plugins.Items;
-
-    public void a() => Close();
 }
 
 internal static class MainForm
 {
     private static TrayForm? _form;
 
-    public static void A(TrayForm form) => _form = form;
+    public static void SetForm(TrayForm form) => _form = form;
 
-    public static void A(string name) => _form!.Plugins.Add(name);
+    public static void AddPlugin(string name) => _form!.Plugins.Add(name);
 
-    public static TrayForm B() => _form!;
+    public static TrayForm GetForm() => _form!;
 }

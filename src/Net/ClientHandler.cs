@@ -3,19 +3,19 @@ using App.Data;
 namespace App.Net;
 
 /// <summary>
-/// A plugin that adds packet handlers when SetUser runs and removes them when it shuts down.
+/// A plugin that adds packet handlers when Start runs and removes them when it shuts down.
 /// </summary>
 public class ClientHandler : ISession
 {
     private MessageHandlers? _handlers;
 
-    public virtual void SetUser(string name)
+    public virtual void Start(string name)
     {
     }
 
-    public bool Flags() => true;
+    public bool IsListed() => true;
 
-    public void a() => GetHandlerRegistries().RemoveAll();
+    public void Shutdown() => GetHandlerRegistries().RemoveAll();
 
     public MessageHandlers GetHandlerRegistries() => _handlers ??= new MessageHandlers(this);
 }

@@ -49,7 +49,7 @@ public class MountingHandler : ClientHandler
         this.controller = controller;
     }
 
-    public override void SetUser(string _)
+    public override void Start(string _)
     {
         // Loaded before any handler is registered, so the first 130004 is already checked against
         // the saved mounts.
@@ -217,7 +217,7 @@ public class MountingHandler : ClientHandler
             if (string.IsNullOrWhiteSpace(line)) continue;
             // Lines are split on ',' and must have exactly five fields; other lines are skipped.
             // The Parse calls use the current culture, which Main sets to invariant. A non-numeric
-            // field throws out of LoadMounts and SetUser.
+            // field throws out of LoadMounts and Start.
             string[] parts = line.Split(',');
             if (parts.Length != 5) continue;
 

@@ -35,7 +35,7 @@ public class SwitchSetHandler : ClientHandler
         ownerId = value;
     }
 
-    public override void SetUser(string _)
+    public override void Start(string _)
     {
         var events = GetHandlerRegistries();
 
@@ -68,7 +68,7 @@ public class SwitchSetHandler : ClientHandler
         // inline from this handler.
         _ = Task.Delay(1).ContinueWith(_ => MessageSender.SendReport2(packet2));
 
-        // This handler is registered with true, unlike the ones in SetUser.
+        // This handler is registered with true, unlike the ones in Start.
         GetHandlerRegistries().Server().Add(23024, (response, responseDispatcher) =>
         {
             response.PutString(StringTable.Text205());

@@ -32,7 +32,7 @@ public class TimeSyncHandler : ClientHandler
         ownerId = value;
     }
 
-    public override void SetUser(string _)
+    public override void Start(string _)
     {
         GetHandlerRegistries().Server().Add(49, OnIdent, false); // ident
         GetHandlerRegistries().Client().Add(265355786, OnTimeMark, false);
