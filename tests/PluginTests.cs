@@ -60,7 +60,7 @@ public class PluginTests : PluginTestBase
         line.Client.WaitFor(37002);
         line.Client.Send(Make(130000, Owner, Mount));
         Assert.Equal(0, new Packet(line.Client.WaitFor(130001)).GetByte());
-        controller.A(0);
+        controller.SetBusy(0);
         line.Server.Send(Make(21507, Mount));
         line.Client.WaitFor(21507);
         line.Client.Send(Make(42081, Owner, Mount));
@@ -78,15 +78,15 @@ public class PluginTests : PluginTestBase
         // While the window still holds a zero, its largest sample counts at 0.9: 10500 - 9000 ms.
         ReportLatency(10000);
         HandleServer(Make(37002, Owner, 0L, 10500));
-        Assert.True(controller.F());
+        Assert.True(controller.IsBusy());
 
         // A full window counts at 1.1, and lost replies are left out: 10500 - 11000, so not busy.
-        controller.A(0);
+        controller.SetBusy(0);
         ReportLatency(-1);
         for (int i = 0; i < 4; i++)
             ReportLatency(10000);
         HandleServer(Make(37002, Owner, 0L, 10500));
-        Assert.False(controller.F());
+        Assert.False(controller.IsBusy());
     }
 
     [Fact]

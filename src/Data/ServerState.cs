@@ -33,7 +33,7 @@ public class ServerState : ClientHandler
     /// <summary>
     /// The average latency in ms; while the window still holds a zero, its largest sample.
     /// </summary>
-    public int m()
+    public int GetLatency()
     {
         lock (_latencyLock)
             return _latency.Summarize();
@@ -42,13 +42,13 @@ public class ServerState : ClientHandler
     /// <summary>
     /// True while the latency window still holds a zero.
     /// </summary>
-    public bool H()
+    public bool IsLatencyFilling()
     {
         lock (_latencyLock)
             return _latency.Samples.Contains(0);
     }
 
-    public bool G() => _settings.ReadBool(Section, "Mounting", true);
+    public bool IsMountingEnabled() => _settings.ReadBool(Section, "Mounting", true);
 
-    public bool f() => _settings.ReadBool(Section, "SwitchSet", true);
+    public bool IsSwitchSetEnabled() => _settings.ReadBool(Section, "SwitchSet", true);
 }

@@ -34,24 +34,24 @@ public class SwitchController : ClientHandler
             _devices[_requestedDevice] = new PacketRecord(packet.GetInt(StringTable.Text17()));
     }
 
-    public Dictionary<long, PacketRecord> f() => _devices;
+    public Dictionary<long, PacketRecord> GetDevices() => _devices;
 
     /// <summary>
     /// Busy for the next ms milliseconds.
     /// </summary>
-    public void A(float ms) => _busyUntil = DateTime.UtcNow.AddMilliseconds(ms);
+    public void SetBusy(float ms) => _busyUntil = DateTime.UtcNow.AddMilliseconds(ms);
 
-    public bool F() => DateTime.UtcNow < _busyUntil;
+    public bool IsBusy() => DateTime.UtcNow < _busyUntil;
 }
 
 public class PacketRecord
 {
-    private readonly int _length;
+    private readonly int _state;
 
-    public PacketRecord(int length)
+    public PacketRecord(int state)
     {
-        _length = length;
+        _state = state;
     }
 
-    public int GetLength() => _length;
+    public int GetState() => _state;
 }

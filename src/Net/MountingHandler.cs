@@ -114,24 +114,24 @@ public class MountingHandler : ClientHandler
         packet.GetLong();
         int text = packet.GetInt(StringTable.Text17());
 
-        // The factor is 0.9 when serverState.H() holds, otherwise 1.1. For example, text 500 and
-        // serverState.m() 200 give 500 - 180 = 320 or 500 - 220 = 280.
+        // The factor is 0.9 when serverState.IsLatencyFilling() holds, otherwise 1.1. For example,
+        // text 500 and serverState.GetLatency() 200 give 500 - 180 = 320 or 500 - 220 = 280.
         float[] textScale = { 0.9f, 1.1f };
 
-        float @return = serverState.H() ? textScale[0] : textScale[1];
+        float @return = serverState.IsLatencyFilling() ? textScale[0] : textScale[1];
 
-        // Clamped at zero, so a large serverState.m() never passes a negative value to
-        // controller.A.
-        float ms = Math.Max(0, text - serverState.m() * @return);
+        // Clamped at zero, so a large serverState.GetLatency() never passes a negative value to
+        // controller.SetBusy.
+        float ms = Math.Max(0, text - serverState.GetLatency() * @return);
 
-        controller.A(ms);
+        controller.SetBusy(ms);
     }
 
     private void OnMountFinished(Packet packet, IConnection dispatcher)
     {
         // A 130004 for the active mount, arriving while a response is awaited, is marked Active
         // and is not parsed as a new mount.
-        if (!serverState.G()) return;
+        if (!serverState.IsMountingEnabled()) return;
         if (activeMountId != 0 && activeMountId == packet.Id && awaitingResponse)
         {
             dispatcher.SetResult(ConnectionMode.Active);
@@ -236,16 +236,16 @@ public class MountingHandler : ClientHandler
     }
 
     /// <summary>
-    /// When controller.F() holds, or the mount is known but marked unavailable, the request is
+    /// When controller.IsBusy() holds, or the mount is known but marked unavailable, the request is
     /// answered at once with a 0 reply. For a known available mount, two 130004 and two 28002
     /// packets are sent, then a 1 reply, and handlers are added for the replies that follow.
     /// </summary>
     private void OnDismountTrigger(Packet packet, IConnection dispatcher)
     {
-        if (!serverState.G()) return;
+        if (!serverState.IsMountingEnabled()) return;
         if (packet.Id != GetCommandRouter()) return;
 
-        if (controller.F())
+        if (controller.IsBusy())
         {
             // The reply opcode is the request opcode plus one, so 130000 is answered on 130001 and
             // 42081 on 42082.
@@ -327,7 +327,7 @@ public class MountingHandler : ClientHandler
     /// </summary>
     private void OnMountMenuOpen(Packet packet, IConnection dispatcher)
     {
-        if (!serverState.G()) return;
+        if (!serverState.IsMountingEnabled()) return;
         if (packet.Id != GetCommandRouter() || activeMountId == 0) return;
 
         if (mounts.TryGetValue(activeMountId, out MountRecord _))

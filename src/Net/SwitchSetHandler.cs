@@ -44,21 +44,21 @@ public class SwitchSetHandler : ClientHandler
     }
 
     /// <summary>
-    /// Acts only when serverState.f() holds, the packet matches the id captured in OnIdent, and the
-    /// device is known. Any other packet is left untouched.
+    /// Acts only when serverState.IsSwitchSetEnabled() holds, the packet matches the id captured in
+    /// OnIdent, and the device is known. Any other packet is left untouched.
     /// </summary>
     public void SendPacketWithCallback(Packet packet, IConnection dispatcher)
     {
-        if (!serverState.f())
+        if (!serverState.IsSwitchSetEnabled())
             return;
         if (packet.Id != GetCommandRouter())
             return;
 
         long device = packet.GetLong();
         PacketRecord targetDevice;
-        if (!controller.f().TryGetValue(device, out targetDevice)) return;
+        if (!controller.GetDevices().TryGetValue(device, out targetDevice)) return;
 
-        int state = targetDevice.GetLength();
+        int state = targetDevice.GetState();
 
         var packet2 = new Packet(23024, GetCommandRouter(), StringTable.Text17());
         packet2.PutByte(1);
