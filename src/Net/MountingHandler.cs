@@ -27,7 +27,7 @@ public class MountingHandler : ClientHandler
     private const int MountKind = 5;
     private bool awaitingResponse;
 
-    public long GetCommandRouter()
+    public long GetOwnerId()
     {
         return ownerId;
     }
@@ -108,7 +108,7 @@ public class MountingHandler : ClientHandler
 
     private void OnEventText(Packet packet, IConnection dispatcher)
     {
-        if (packet.Id != GetCommandRouter())
+        if (packet.Id != GetOwnerId())
             return;
 
         packet.GetLong();
@@ -139,7 +139,7 @@ public class MountingHandler : ClientHandler
         }
 
         // Only packets matching the owner id are parsed for new mounts.
-        if (packet.Id != GetCommandRouter()) return;
+        if (packet.Id != GetOwnerId()) return;
 
         if (awaitingResponse)
         {
@@ -243,13 +243,13 @@ public class MountingHandler : ClientHandler
     private void OnDismountTrigger(Packet packet, IConnection dispatcher)
     {
         if (!serverState.IsMountingEnabled()) return;
-        if (packet.Id != GetCommandRouter()) return;
+        if (packet.Id != GetOwnerId()) return;
 
         if (controller.IsBusy())
         {
             // The reply opcode is the request opcode plus one, so 130000 is answered on 130001 and
             // 42081 on 42082.
-            var cancelPacket = new Packet(packet.Op + 1, GetCommandRouter(), StringTable.Text17());
+            var cancelPacket = new Packet(packet.Op + 1, GetOwnerId(), StringTable.Text17());
             cancelPacket.PutByte(0);
             dispatcher.AddContinuation(() => MessageSender.SendReport2(cancelPacket));
             return;
@@ -261,7 +261,7 @@ public class MountingHandler : ClientHandler
             // A mount with no entry in mountStates counts as available.
             if (mountStates.TryGetValue(activeMountId, out bool full) && !full)
             {
-                var naPacket = new Packet(packet.Op + 1, GetCommandRouter(), StringTable.Text17());
+                var naPacket = new Packet(packet.Op + 1, GetOwnerId(), StringTable.Text17());
                 naPacket.PutByte(0);
                 dispatcher.AddContinuation(() => MessageSender.SendReport2(naPacket)); // Full cancel
                 return;
@@ -271,7 +271,7 @@ public class MountingHandler : ClientHandler
             // Active.
             awaitingResponse = true;
 
-            var naPacket3 = new Packet(130004, GetCommandRouter(), StringTable.Text17());
+            var naPacket3 = new Packet(130004, GetOwnerId(), StringTable.Text17());
             naPacket3.PutInt(2);
             naPacket3.PutInt(7);
             naPacket3.PutLong(activeMountId);
@@ -279,7 +279,7 @@ public class MountingHandler : ClientHandler
             naPacket3.PutByte(0);
             naPacket3.PutByte(0);
             naPacket3.PutByte(1);
-            naPacket3.PutLong(GetCommandRouter());
+            naPacket3.PutLong(GetOwnerId());
             var naPacket2 = new Packet(130004, activeMountId, StringTable.Text17());
             naPacket2.PutInt(2);
             naPacket2.PutInt(0);
@@ -288,20 +288,20 @@ public class MountingHandler : ClientHandler
             naPacket2.PutByte(0);
             naPacket2.PutByte(0);
             naPacket2.PutByte(1);
-            naPacket2.PutLong(GetCommandRouter());
+            naPacket2.PutLong(GetOwnerId());
 
             var naPacket4 = new Packet(28002, activeMountId, StringTable.Text17());
             naPacket4.PutInt(30);
             naPacket4.PutInt(0);
             naPacket4.PutByte(0);
             naPacket4.PutShort(0);
-            var naPacket6 = new Packet(28002, GetCommandRouter(), StringTable.Text17());
+            var naPacket6 = new Packet(28002, GetOwnerId(), StringTable.Text17());
             naPacket6.PutInt(21);
             naPacket6.PutInt(0);
             naPacket6.PutByte(0);
             naPacket6.PutShort(0);
 
-            var naPacket5 = new Packet(packet.Op + 1, GetCommandRouter(), StringTable.Text17());
+            var naPacket5 = new Packet(packet.Op + 1, GetOwnerId(), StringTable.Text17());
             naPacket5.PutByte(1);
 
             // The five packets go out in this order, with the plus-one reply last.
@@ -328,7 +328,7 @@ public class MountingHandler : ClientHandler
     private void OnMountMenuOpen(Packet packet, IConnection dispatcher)
     {
         if (!serverState.IsMountingEnabled()) return;
-        if (packet.Id != GetCommandRouter() || activeMountId == 0) return;
+        if (packet.Id != GetOwnerId() || activeMountId == 0) return;
 
         if (mounts.TryGetValue(activeMountId, out MountRecord _))
         {
@@ -340,17 +340,17 @@ public class MountingHandler : ClientHandler
             // Copied so the 26004 handler keeps this id after activeMountId is reset to 0.
             long targetId = activeMountId;
 
-            var naPacket = new Packet(130004, GetCommandRouter(), StringTable.Text17());
+            var naPacket = new Packet(130004, GetOwnerId(), StringTable.Text17());
             naPacket.PutInt(0);
             naPacket.PutInt(0);
             naPacket.PutLong(0L);
             naPacket.PutInt(0);
             naPacket.PutByte(0);
 
-            var naPacket3 = new Packet(130004, GetCommandRouter(), StringTable.Text17());
+            var naPacket3 = new Packet(130004, GetOwnerId(), StringTable.Text17());
             naPacket3.PutInt(0);
             naPacket3.PutInt(5);
-            naPacket3.PutLong(GetCommandRouter());
+            naPacket3.PutLong(GetOwnerId());
             naPacket3.PutInt(0);
             naPacket3.PutByte(0);
             naPacket3.PutByte(0);
@@ -365,13 +365,13 @@ public class MountingHandler : ClientHandler
             naPacket2.PutByte(0);
             naPacket2.PutByte(0);
 
-            var naPacket5 = new Packet(28002, GetCommandRouter(), StringTable.Text17());
+            var naPacket5 = new Packet(28002, GetOwnerId(), StringTable.Text17());
             naPacket5.PutInt(21);
             naPacket5.PutInt(1);
             naPacket5.PutByte(0);
             naPacket5.PutShort(0);
 
-            var naPacket4 = new Packet(packet.Op + 1, GetCommandRouter(), StringTable.Text17());
+            var naPacket4 = new Packet(packet.Op + 1, GetOwnerId(), StringTable.Text17());
             naPacket4.PutByte(1);
             naPacket4.PutLong(activeMountId);
 
@@ -398,7 +398,7 @@ public class MountingHandler : ClientHandler
             // 26004 addressed to targetId.
             GetHandlerRegistries().Server().Add(26004, (reply, replyDispatcher) =>
             {
-                if (reply.Id != GetCommandRouter())
+                if (reply.Id != GetOwnerId())
                     return;
 
                 reply.GetByte();
@@ -443,7 +443,7 @@ public class MountingHandler : ClientHandler
             dispatcher.SetResult(ConnectionMode.Active);
         }
         
-        if (packet.Id != GetCommandRouter()) return;
+        if (packet.Id != GetOwnerId()) return;
 
         dispatcher.SetCompleted(true);
         dispatcher.SetResult(ConnectionMode.Active);
@@ -457,7 +457,7 @@ public class MountingHandler : ClientHandler
     {
         if (packet.Op==130001 && !packet.GetBool())
         {
-            var naPacket = new Packet(130002, GetCommandRouter(), StringTable.Text17());
+            var naPacket = new Packet(130002, GetOwnerId(), StringTable.Text17());
             var dispatcherInternal = new PacketContext(this, LogLevel.None);
             dispatcherInternal.IsReady(true);
             OnMountMenuOpen(naPacket, dispatcherInternal);
@@ -478,7 +478,7 @@ public class MountingHandler : ClientHandler
             dispatcher.SetResult(ConnectionMode.Active);
         }
         
-        if (packet.Id != GetCommandRouter()) return;
+        if (packet.Id != GetOwnerId()) return;
 
         dispatcher.SetCompleted(true);
         dispatcher.SetResult(ConnectionMode.Active);
@@ -496,7 +496,7 @@ public class MountingHandler : ClientHandler
     
     private void OnDismountCheck(Packet packet, IConnection dispatcher)
     {
-        if (packet.Id != GetCommandRouter()) return;
+        if (packet.Id != GetOwnerId()) return;
         
         dispatcher.SetCompleted(true);
         dispatcher.SetResult(ConnectionMode.Active);
@@ -504,7 +504,7 @@ public class MountingHandler : ClientHandler
     
     private void OnTravelResend(Packet packet, IConnection dispatcher)
     {
-        if (packet.Id != GetCommandRouter()) return;
+        if (packet.Id != GetOwnerId()) return;
         
         dispatcher.SetCompleted(true);
         dispatcher.SetResult(ConnectionMode.Active);

@@ -25,7 +25,7 @@ public class SwitchSetHandler : ClientHandler
         this.controller = controller;
     }
 
-    public long GetCommandRouter()
+    public long GetOwnerId()
     {
         return ownerId;
     }
@@ -51,7 +51,7 @@ public class SwitchSetHandler : ClientHandler
     {
         if (!serverState.IsSwitchSetEnabled())
             return;
-        if (packet.Id != GetCommandRouter())
+        if (packet.Id != GetOwnerId())
             return;
 
         long device = packet.GetLong();
@@ -60,7 +60,7 @@ public class SwitchSetHandler : ClientHandler
 
         int state = targetDevice.GetState();
 
-        var packet2 = new Packet(23024, GetCommandRouter(), StringTable.Text17());
+        var packet2 = new Packet(23024, GetOwnerId(), StringTable.Text17());
         packet2.PutByte(1);
         packet2.PutInt(state);
 

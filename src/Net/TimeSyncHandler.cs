@@ -22,7 +22,7 @@ public class TimeSyncHandler : ClientHandler
     private long lastMarkTime;
     private long focusedId;
 
-    public long GetCommandRouter()
+    public long GetOwnerId()
     {
         return ownerId;
     }
