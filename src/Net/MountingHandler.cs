@@ -251,7 +251,7 @@ public class MountingHandler : ClientHandler
             // 42081 on 42082.
             var cancelPacket = new Packet(packet.Op + 1, GetOwnerId(), StringTable.Text17());
             cancelPacket.PutByte(0);
-            dispatcher.AddContinuation(() => MessageSender.SendReport2(cancelPacket));
+            dispatcher.AddContinuation(() => MessageSender.SendToClient(cancelPacket));
             return;
         }
 
@@ -263,7 +263,7 @@ public class MountingHandler : ClientHandler
             {
                 var naPacket = new Packet(packet.Op + 1, GetOwnerId(), StringTable.Text17());
                 naPacket.PutByte(0);
-                dispatcher.AddContinuation(() => MessageSender.SendReport2(naPacket)); // Full cancel
+                dispatcher.AddContinuation(() => MessageSender.SendToClient(naPacket)); // Full cancel
                 return;
             }
 
@@ -307,11 +307,11 @@ public class MountingHandler : ClientHandler
             // The five packets go out in this order, with the plus-one reply last.
             dispatcher.AddContinuation(() =>
             {
-                MessageSender.SendReport2(naPacket3);
-                MessageSender.SendReport2(naPacket2);
-                MessageSender.SendReport2(naPacket4);
-                MessageSender.SendReport2(naPacket6);
-                MessageSender.SendReport2(naPacket5);
+                MessageSender.SendToClient(naPacket3);
+                MessageSender.SendToClient(naPacket2);
+                MessageSender.SendToClient(naPacket4);
+                MessageSender.SendToClient(naPacket6);
+                MessageSender.SendToClient(naPacket5);
             });
 
             // Registered with true, for the 28002 and plus-one replies to this request.
@@ -322,8 +322,8 @@ public class MountingHandler : ClientHandler
 
     /// <summary>
     /// OnDismountDropdownClosed also calls this with a PacketContext already marked ready. In that
-    /// case the packets are queued, the context is disconnected and activeMountId is cleared, and
-    /// no reply handlers are added.
+    /// case the packets are queued and sent at once, activeMountId is cleared, and no reply
+    /// handlers are added.
     /// </summary>
     private void OnMountMenuOpen(Packet packet, IConnection dispatcher)
     {
@@ -377,16 +377,16 @@ public class MountingHandler : ClientHandler
 
             dispatcher.AddContinuation(() =>
             {
-                MessageSender.SendReport2(naPacket);
-                MessageSender.SendReport2(naPacket3);
-                MessageSender.SendReport2(naPacket2);
-                MessageSender.SendReport2(naPacket5);
-                MessageSender.SendReport2(naPacket4);
+                MessageSender.SendToClient(naPacket);
+                MessageSender.SendToClient(naPacket3);
+                MessageSender.SendToClient(naPacket2);
+                MessageSender.SendToClient(naPacket5);
+                MessageSender.SendToClient(naPacket4);
             });
 
             if (dispatcher.IsReady())
             {
-                dispatcher.Disconnect();
+                dispatcher.RunContinuations();
                 activeMountId = 0;
                 return;
             }
@@ -410,7 +410,7 @@ public class MountingHandler : ClientHandler
                 ackPacket.PutByte(0);
                 ackPacket.PutInt(first);
                 ackPacket.PutInt(second);
-                MessageSender.SendReport2(ackPacket);
+                MessageSender.SendToClient(ackPacket);
             }, true);
             GetHandlerRegistries().Server().Add(28722, OnTravelResend, true);
         }
@@ -459,7 +459,7 @@ public class MountingHandler : ClientHandler
         {
             var naPacket = new Packet(130002, GetOwnerId(), StringTable.Text17());
             var dispatcherInternal = new PacketContext(this, LogLevel.None);
-            dispatcherInternal.IsReady(true);
+            dispatcherInternal.SetReady(true);
             OnMountMenuOpen(naPacket, dispatcherInternal);
         }
         awaitingResponse = false;

@@ -27,8 +27,8 @@ public interface IConnection
     void AddContinuation(Action callback);
     void SetCompleted(bool completed);
     bool IsReady();
-    void IsReady(bool ready);
-    void Disconnect();
+    void SetReady(bool ready);
+    void RunContinuations();
 }
 
 public class PacketContext : IConnection
@@ -55,10 +55,10 @@ public class PacketContext : IConnection
     /// A ready context holds a packet that is already built: no handler sees it.
     /// </summary>
     public bool IsReady() => _ready;
-    public void IsReady(bool ready) => _ready = ready;
+    public void SetReady(bool ready) => _ready = ready;
 
     /// <summary>
     /// Runs the queued continuations now, for a context that no relay delivers.
     /// </summary>
-    public void Disconnect() => Callbacks?.ForEach(callback => callback());
+    public void RunContinuations() => Callbacks?.ForEach(callback => callback());
 }

@@ -47,8 +47,8 @@ internal abstract class ProxyConnection
     protected abstract void OnClientData(byte[] data, int length);
     protected abstract void OnServerData(byte[] data, int length);
     protected abstract void OnReset();
-    public abstract void Deliver(byte[] data, IConnection connection);
-    public abstract void DeliverAsync(byte[] data, IConnection connection);
+    public abstract void DeliverToServer(byte[] data, IConnection connection);
+    public abstract void DeliverToClient(byte[] data, IConnection connection);
 
     public void ForwardToClient(byte[] data, int length)
     {

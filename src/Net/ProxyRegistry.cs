@@ -44,10 +44,10 @@ internal static class MessageSender
     /// <summary>
     /// Sends a locally built packet to the client with a ready context, so no handler sees it.
     /// </summary>
-    public static void SendReport2(Packet packet)
+    public static void SendToClient(Packet packet)
     {
         var context = new PacketContext(typeof(MessageSender), LogLevel.Debug);
-        context.IsReady(true);
-        ClientState.GetSink()?.DeliverAsync(packet.Build(0), context);
+        context.SetReady(true);
+        ClientState.GetSink()?.DeliverToClient(packet.Build(0), context);
     }
 }

@@ -133,15 +133,15 @@ internal class RelayConnection : ProxyConnection
             if (packet.Op == 91 || packet.Op == 97)
             {
                 var context = new PacketContext(this, LogLevel.None);
-                Deliver(data, context);
+                DeliverToServer(data, context);
             }
             else if (packet.Op == 60)
             {
-                Deliver(data, new PacketContext(this, LogLevel.None));
+                DeliverToServer(data, new PacketContext(this, LogLevel.None));
             }
             else
             {
-                Deliver(data, new PacketContext(this, LogLevel.Debug));
+                DeliverToServer(data, new PacketContext(this, LogLevel.Debug));
             }
         }
     }
@@ -183,12 +183,12 @@ internal class RelayConnection : ProxyConnection
             if (packet.Op == 61)
             {
                 var context = new PacketContext(this, LogLevel.None);
-                DeliverAsync(data, context);
+                DeliverToClient(data, context);
             }
             else
             {
                 RewriteAddresses(ref data);
-                DeliverAsync(data, new PacketContext(this, LogLevel.Debug));
+                DeliverToClient(data, new PacketContext(this, LogLevel.Debug));
             }
         }
     }
@@ -197,7 +197,7 @@ internal class RelayConnection : ProxyConnection
     /// A handler exception is shown, then rethrown wrapped, so nothing is sent. In Active mode
     /// nothing is sent to the server, but the callbacks still run.
     /// </summary>
-    public override void Deliver(byte[] data, IConnection connection)
+    public override void DeliverToServer(byte[] data, IConnection connection)
     {
         try
         {
@@ -235,9 +235,9 @@ internal class RelayConnection : ProxyConnection
     }
 
     /// <summary>
-    /// Mirrors Deliver for packets going from the server to the client.
+    /// Mirrors DeliverToServer for packets going from the server to the client.
     /// </summary>
-    public override void DeliverAsync(byte[] data, IConnection connection)
+    public override void DeliverToClient(byte[] data, IConnection connection)
     {
         try
         {

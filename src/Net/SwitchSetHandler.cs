@@ -66,7 +66,7 @@ public class SwitchSetHandler : ClientHandler
 
         // The early reply is queued after a delay of at least one millisecond rather than sent
         // inline from this handler.
-        _ = Task.Delay(1).ContinueWith(_ => MessageSender.SendReport2(packet2));
+        _ = Task.Delay(1).ContinueWith(_ => MessageSender.SendToClient(packet2));
 
         // This handler is registered with true, unlike the ones in Start.
         GetHandlerRegistries().Server().Add(23024, (response, responseDispatcher) =>
