@@ -118,11 +118,11 @@ public class MountingHandler : ClientHandler
         // text 500 and serverState.GetLatency() 200 give 500 - 180 = 320 or 500 - 220 = 280.
         float[] textScale = { 0.9f, 1.1f };
 
-        float @return = serverState.IsLatencyFilling() ? textScale[0] : textScale[1];
+        float scale = serverState.IsLatencyFilling() ? textScale[0] : textScale[1];
 
         // Clamped at zero, so a large serverState.GetLatency() never passes a negative value to
         // controller.SetBusy.
-        float ms = Math.Max(0, text - serverState.GetLatency() * @return);
+        float ms = Math.Max(0, text - serverState.GetLatency() * scale);
 
         controller.SetBusy(ms);
     }
@@ -259,11 +259,11 @@ public class MountingHandler : ClientHandler
         if (mounts.TryGetValue(activeMountId, out MountRecord _))
         {
             // A mount with no entry in mountStates counts as available.
-            if (mountStates.TryGetValue(activeMountId, out bool full) && !full)
+            if (mountStates.TryGetValue(activeMountId, out bool available) && !available)
             {
-                var naPacket = new Packet(packet.Op + 1, GetOwnerId(), StringTable.Text17());
-                naPacket.PutByte(0);
-                dispatcher.AddContinuation(() => MessageSender.SendToClient(naPacket)); // Full cancel
+                var cancelPacket = new Packet(packet.Op + 1, GetOwnerId(), StringTable.Text17());
+                cancelPacket.PutByte(0);
+                dispatcher.AddContinuation(() => MessageSender.SendToClient(cancelPacket)); // Full cancel
                 return;
             }
 
@@ -271,47 +271,47 @@ public class MountingHandler : ClientHandler
             // Active.
             awaitingResponse = true;
 
-            var naPacket3 = new Packet(130004, GetOwnerId(), StringTable.Text17());
-            naPacket3.PutInt(2);
-            naPacket3.PutInt(7);
-            naPacket3.PutLong(activeMountId);
-            naPacket3.PutInt(0);
-            naPacket3.PutByte(0);
-            naPacket3.PutByte(0);
-            naPacket3.PutByte(1);
-            naPacket3.PutLong(GetOwnerId());
-            var naPacket2 = new Packet(130004, activeMountId, StringTable.Text17());
-            naPacket2.PutInt(2);
-            naPacket2.PutInt(0);
-            naPacket2.PutLong(activeMountId);
-            naPacket2.PutInt(32);
-            naPacket2.PutByte(0);
-            naPacket2.PutByte(0);
-            naPacket2.PutByte(1);
-            naPacket2.PutLong(GetOwnerId());
+            var ownerStatePacket = new Packet(130004, GetOwnerId(), StringTable.Text17());
+            ownerStatePacket.PutInt(2);
+            ownerStatePacket.PutInt(7);
+            ownerStatePacket.PutLong(activeMountId);
+            ownerStatePacket.PutInt(0);
+            ownerStatePacket.PutByte(0);
+            ownerStatePacket.PutByte(0);
+            ownerStatePacket.PutByte(1);
+            ownerStatePacket.PutLong(GetOwnerId());
+            var mountStatePacket = new Packet(130004, activeMountId, StringTable.Text17());
+            mountStatePacket.PutInt(2);
+            mountStatePacket.PutInt(0);
+            mountStatePacket.PutLong(activeMountId);
+            mountStatePacket.PutInt(32);
+            mountStatePacket.PutByte(0);
+            mountStatePacket.PutByte(0);
+            mountStatePacket.PutByte(1);
+            mountStatePacket.PutLong(GetOwnerId());
 
-            var naPacket4 = new Packet(28002, activeMountId, StringTable.Text17());
-            naPacket4.PutInt(30);
-            naPacket4.PutInt(0);
-            naPacket4.PutByte(0);
-            naPacket4.PutShort(0);
-            var naPacket6 = new Packet(28002, GetOwnerId(), StringTable.Text17());
-            naPacket6.PutInt(21);
-            naPacket6.PutInt(0);
-            naPacket6.PutByte(0);
-            naPacket6.PutShort(0);
+            var mountCancelPacket = new Packet(28002, activeMountId, StringTable.Text17());
+            mountCancelPacket.PutInt(30);
+            mountCancelPacket.PutInt(0);
+            mountCancelPacket.PutByte(0);
+            mountCancelPacket.PutShort(0);
+            var ownerCancelPacket = new Packet(28002, GetOwnerId(), StringTable.Text17());
+            ownerCancelPacket.PutInt(21);
+            ownerCancelPacket.PutInt(0);
+            ownerCancelPacket.PutByte(0);
+            ownerCancelPacket.PutShort(0);
 
-            var naPacket5 = new Packet(packet.Op + 1, GetOwnerId(), StringTable.Text17());
-            naPacket5.PutByte(1);
+            var replyPacket = new Packet(packet.Op + 1, GetOwnerId(), StringTable.Text17());
+            replyPacket.PutByte(1);
 
             // The five packets go out in this order, with the plus-one reply last.
             dispatcher.AddContinuation(() =>
             {
-                MessageSender.SendToClient(naPacket3);
-                MessageSender.SendToClient(naPacket2);
-                MessageSender.SendToClient(naPacket4);
-                MessageSender.SendToClient(naPacket6);
-                MessageSender.SendToClient(naPacket5);
+                MessageSender.SendToClient(ownerStatePacket);
+                MessageSender.SendToClient(mountStatePacket);
+                MessageSender.SendToClient(mountCancelPacket);
+                MessageSender.SendToClient(ownerCancelPacket);
+                MessageSender.SendToClient(replyPacket);
             });
 
             // Registered with true, for the 28002 and plus-one replies to this request.
@@ -340,48 +340,48 @@ public class MountingHandler : ClientHandler
             // Copied so the 26004 handler keeps this id after activeMountId is reset to 0.
             long targetId = activeMountId;
 
-            var naPacket = new Packet(130004, GetOwnerId(), StringTable.Text17());
-            naPacket.PutInt(0);
-            naPacket.PutInt(0);
-            naPacket.PutLong(0L);
-            naPacket.PutInt(0);
-            naPacket.PutByte(0);
+            var clearStatePacket = new Packet(130004, GetOwnerId(), StringTable.Text17());
+            clearStatePacket.PutInt(0);
+            clearStatePacket.PutInt(0);
+            clearStatePacket.PutLong(0L);
+            clearStatePacket.PutInt(0);
+            clearStatePacket.PutByte(0);
 
-            var naPacket3 = new Packet(130004, GetOwnerId(), StringTable.Text17());
-            naPacket3.PutInt(0);
-            naPacket3.PutInt(5);
-            naPacket3.PutLong(GetOwnerId());
-            naPacket3.PutInt(0);
-            naPacket3.PutByte(0);
-            naPacket3.PutByte(0);
-            naPacket3.PutByte(0);
+            var ownerStatePacket = new Packet(130004, GetOwnerId(), StringTable.Text17());
+            ownerStatePacket.PutInt(0);
+            ownerStatePacket.PutInt(5);
+            ownerStatePacket.PutLong(GetOwnerId());
+            ownerStatePacket.PutInt(0);
+            ownerStatePacket.PutByte(0);
+            ownerStatePacket.PutByte(0);
+            ownerStatePacket.PutByte(0);
 
-            var naPacket2 = new Packet(130004, activeMountId, StringTable.Text17());
-            naPacket2.PutInt(0);
-            naPacket2.PutInt(1);
-            naPacket2.PutLong(activeMountId);
-            naPacket2.PutInt(32);
-            naPacket2.PutByte(0);
-            naPacket2.PutByte(0);
-            naPacket2.PutByte(0);
+            var mountStatePacket = new Packet(130004, activeMountId, StringTable.Text17());
+            mountStatePacket.PutInt(0);
+            mountStatePacket.PutInt(1);
+            mountStatePacket.PutLong(activeMountId);
+            mountStatePacket.PutInt(32);
+            mountStatePacket.PutByte(0);
+            mountStatePacket.PutByte(0);
+            mountStatePacket.PutByte(0);
 
-            var naPacket5 = new Packet(28002, GetOwnerId(), StringTable.Text17());
-            naPacket5.PutInt(21);
-            naPacket5.PutInt(1);
-            naPacket5.PutByte(0);
-            naPacket5.PutShort(0);
+            var ownerCancelPacket = new Packet(28002, GetOwnerId(), StringTable.Text17());
+            ownerCancelPacket.PutInt(21);
+            ownerCancelPacket.PutInt(1);
+            ownerCancelPacket.PutByte(0);
+            ownerCancelPacket.PutShort(0);
 
-            var naPacket4 = new Packet(packet.Op + 1, GetOwnerId(), StringTable.Text17());
-            naPacket4.PutByte(1);
-            naPacket4.PutLong(activeMountId);
+            var replyPacket = new Packet(packet.Op + 1, GetOwnerId(), StringTable.Text17());
+            replyPacket.PutByte(1);
+            replyPacket.PutLong(activeMountId);
 
             dispatcher.AddContinuation(() =>
             {
-                MessageSender.SendToClient(naPacket);
-                MessageSender.SendToClient(naPacket3);
-                MessageSender.SendToClient(naPacket2);
-                MessageSender.SendToClient(naPacket5);
-                MessageSender.SendToClient(naPacket4);
+                MessageSender.SendToClient(clearStatePacket);
+                MessageSender.SendToClient(ownerStatePacket);
+                MessageSender.SendToClient(mountStatePacket);
+                MessageSender.SendToClient(ownerCancelPacket);
+                MessageSender.SendToClient(replyPacket);
             });
 
             if (dispatcher.IsReady())
@@ -457,10 +457,10 @@ public class MountingHandler : ClientHandler
     {
         if (packet.Op==130001 && !packet.GetBool())
         {
-            var naPacket = new Packet(130002, GetOwnerId(), StringTable.Text17());
-            var dispatcherInternal = new PacketContext(this, LogLevel.None);
-            dispatcherInternal.SetReady(true);
-            OnMountMenuOpen(naPacket, dispatcherInternal);
+            var menuRequest = new Packet(130002, GetOwnerId(), StringTable.Text17());
+            var readyContext = new PacketContext(this, LogLevel.None);
+            readyContext.SetReady(true);
+            OnMountMenuOpen(menuRequest, readyContext);
         }
         awaitingResponse = false;
         

@@ -60,13 +60,13 @@ public class SwitchSetHandler : ClientHandler
 
         int state = targetDevice.GetState();
 
-        var packet2 = new Packet(23024, GetOwnerId(), StringTable.Text17());
-        packet2.PutByte(1);
-        packet2.PutInt(state);
+        var earlyReply = new Packet(23024, GetOwnerId(), StringTable.Text17());
+        earlyReply.PutByte(1);
+        earlyReply.PutInt(state);
 
         // The early reply is queued after a delay of at least one millisecond rather than sent
         // inline from this handler.
-        _ = Task.Delay(1).ContinueWith(_ => MessageSender.SendToClient(packet2));
+        _ = Task.Delay(1).ContinueWith(_ => MessageSender.SendToClient(earlyReply));
 
         // This handler is registered with true, unlike the ones in Start.
         GetHandlerRegistries().Server().Add(23024, (response, responseDispatcher) =>
