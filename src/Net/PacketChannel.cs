@@ -77,7 +77,7 @@ internal class PacketChannel
                 Length = head[3] | (head[4] << 8) | (head[5] << 16),
             };
             if (header.Length < PacketHeader.Size || header.Length - PacketHeader.Size > _maxPayload)
-                throw new PacketException($"frame length {header.Length} is outside 6 to {_maxPayload + PacketHeader.Size}");
+                throw new PacketException($"frame length {header.Length} is outside {PacketHeader.Size} to {_maxPayload + PacketHeader.Size}");
             if (buffer.Count < header.Length)
                 return;
 

@@ -41,9 +41,8 @@ public class TimeSyncHandler : ClientHandler
 
     private void OnTimeMark(Packet packet, IConnection _)
     {
-        // A tick is 100 ns, so dividing by 10000 gives milliseconds. DateTime.Now follows changes
-        // to the local clock.
-        lastMarkTime = DateTime.Now.Ticks / 10000L;
+        // Milliseconds. DateTime.Now follows changes to the local clock.
+        lastMarkTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
     }
 
     /// <summary>
