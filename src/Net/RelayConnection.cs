@@ -132,8 +132,7 @@ internal class RelayConnection : ProxyConnection
             // These ops are delivered with logging off; every other op is delivered at Debug.
             if (packet.Op == 91 || packet.Op == 97)
             {
-                var context = new PacketContext(this, LogLevel.None);
-                DeliverToServer(data, context);
+                DeliverToServer(data, new PacketContext(this, LogLevel.None));
             }
             else if (packet.Op == 60)
             {
@@ -182,8 +181,7 @@ internal class RelayConnection : ProxyConnection
             // Op 61 skips address rewriting.
             if (packet.Op == 61)
             {
-                var context = new PacketContext(this, LogLevel.None);
-                DeliverToClient(data, context);
+                DeliverToClient(data, new PacketContext(this, LogLevel.None));
             }
             else
             {
