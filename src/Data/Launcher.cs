@@ -162,11 +162,11 @@ public static class Launcher
 
             try
             {
-                string proxyName = StringTable.Text79();
+                string listenHost = StringTable.Text79();
                 // Only the first resolved address is used. Any failure in this block stops before
                 // the client starts.
                 string resolvedAddress = Dns.GetHostEntry(StringTable.Text80).AddressList[0].ToString();
-                var proxy = new App.Net.RelayConnection(Direction.Inbound, StringTable.Text81(), proxyHost, proxyPort, proxyName);
+                var proxy = new App.Net.RelayConnection(Direction.Inbound, StringTable.Text81(), proxyHost, proxyPort, listenHost);
                 ProxyRegistry.Add(proxy);
                 clientArgs.Add(StringTable.Text82() + proxy.LocalEndPoint.Address.ToString());
                 clientArgs.Add(StringTable.Text83() + proxy.LocalEndPoint.Port.ToString());
