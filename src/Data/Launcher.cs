@@ -57,7 +57,7 @@ public static class Launcher
             secondaryDirectory = Path.Combine(dataDirectory, StringTable.Text49());
             secondaryFilePath = Path.Combine(secondaryDirectory, StringTable.Text50());
 
-            string proxyHost = App.Net.RelayConnection.ResolveServerAddress();
+            string proxyHost = RelayConnection.ResolveServerAddress();
             int proxyPort = 11000;
             string clientExeName = StringTable.Text51();
             string gameDirectory = baseDirectory;
@@ -166,7 +166,7 @@ public static class Launcher
                 // Only the first resolved address is used. Any failure in this block stops before
                 // the client starts.
                 string resolvedAddress = Dns.GetHostEntry(StringTable.Text80).AddressList[0].ToString();
-                var proxy = new App.Net.RelayConnection(Direction.Inbound, StringTable.Text81(), proxyHost, proxyPort, listenHost);
+                var proxy = new RelayConnection(Direction.Inbound, StringTable.Text81(), proxyHost, proxyPort, listenHost);
                 ProxyRegistry.Add(proxy);
                 clientArgs.Add(StringTable.Text82() + proxy.LocalEndPoint.Address.ToString());
                 clientArgs.Add(StringTable.Text83() + proxy.LocalEndPoint.Port.ToString());
@@ -261,7 +261,7 @@ public static class Launcher
     private static void OnClientExited(object sender, EventArgs e)
     {
         // Exited is raised off the UI thread, so the form call goes through Invoke.
-        MainForm.GetForm().Invoke(new System.Windows.Forms.MethodInvoker(() => MainForm.GetForm().Close()));
+        MainForm.GetForm().Invoke(new MethodInvoker(() => MainForm.GetForm().Close()));
     }
 
     /// <summary>
@@ -317,23 +317,23 @@ public static class Launcher
         var state = new ServerState();
         var controller = new SwitchController(state);
         var switchTimer = new SwitchTimerHandler(controller, state);
-        var sharedModule = new App.Net.aM(state);
+        var sharedModule = new aM(state);
 
         RegisterPlugin(StringTable.Text95(), state);
         RegisterPlugin(StringTable.Text96(), controller);
-        RegisterPlugin(StringTable.Text97(), new App.Net.an(state));
-        RegisterPlugin(StringTable.Text98(), new App.Net.aK(state));
-        RegisterPlugin(StringTable.Text99(), new App.Net.TimeSyncHandler());
+        RegisterPlugin(StringTable.Text97(), new an(state));
+        RegisterPlugin(StringTable.Text98(), new aK(state));
+        RegisterPlugin(StringTable.Text99(), new TimeSyncHandler());
         RegisterPlugin(StringTable.Text100(), sharedModule);
-        RegisterPlugin(StringTable.Text101(), new App.Net.aj(state, sharedModule, controller));
+        RegisterPlugin(StringTable.Text101(), new aj(state, sharedModule, controller));
         RegisterPlugin(StringTable.Text102(), new StompHandler(state));
-        RegisterPlugin(StringTable.Text103(), new App.Net.aL(state, controller));
-        RegisterPlugin(StringTable.Text104(), new App.Net.aJ(state));
+        RegisterPlugin(StringTable.Text103(), new aL(state, controller));
+        RegisterPlugin(StringTable.Text104(), new aJ(state));
         RegisterPlugin(StringTable.Text105(), switchTimer);
         RegisterPlugin(StringTable.Text98(), new SwitchSetHandler2(controller, state));
         RegisterPlugin(StringTable.Text106(), new SwitchSetHandler(controller, state));
         RegisterPlugin(StringTable.Text107(), new MountingHandler(state, controller));
-        RegisterPlugin(StringTable.Text108(), new App.Net.am(state, controller));
+        RegisterPlugin(StringTable.Text108(), new am(state, controller));
         PluginRegistry.StartAll();
     }
 

@@ -196,7 +196,7 @@ public class MountingHandler : ClientHandler
     // Save the dictionary to disk
     private void SaveMounts()
     {
-        using StreamWriter sw = new(Path.Combine(App.Data.IniFile.GetBaseDirectory(), StringTable.Text415()));
+        using StreamWriter sw = new(Path.Combine(IniFile.GetBaseDirectory(), StringTable.Text415()));
 
         foreach (KeyValuePair<long, MountRecord> kvp in mounts)
         {
@@ -208,7 +208,7 @@ public class MountingHandler : ClientHandler
     // Load the dictionary from disk
     private Dictionary<long, MountRecord> LoadMounts()
     {
-        string filePath = Path.Combine(App.Data.IniFile.GetBaseDirectory(), StringTable.Text415());
+        string filePath = Path.Combine(IniFile.GetBaseDirectory(), StringTable.Text415());
         if (!File.Exists(filePath)) return new Dictionary<long, MountRecord>();
 
         var dict = new Dictionary<long, MountRecord>();
